@@ -1,0 +1,737 @@
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.Media;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading;
+using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Web.WebView2.Core;
+using DrataBex.Contracts.Incidents;
+using Timer = System.Windows.Forms.Timer;
+using FormOpenFileDialog = System.Windows.Forms.OpenFileDialog;
+using FormSaveFileDialog = System.Windows.Forms.SaveFileDialog;
+using FormFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+
+namespace DrataBex.Desk;
+
+/// <summary>
+/// One grid row for an incident, or for a single call of it when built through ForCall. Display
+/// strings are fixed when the row is built. The computed members read Incident each time.
+/// </summary>
+internal sealed class IncidentGridRow
+{
+    public long Id { get; init; }
+    public string Cases { get; init; } = string.Empty;
+    /// <summary>
+    /// Two lines in one cell: the case numbers, then the dispatch time. The last update time is
+    /// used when no dispatch is recorded.
+    /// </summary>
+    public string CaseReceived => $"{Cases}\r\n{(Incident.DispatchedAtUtc ?? Incident.UpdatedAtUtc).ToLocalTime():MM/dd HH:mm}";
+    public string Type { get; init; } = string.Empty;
+    public string Priority { get; init; } = string.Empty;
+    public string Address { get; init; } = string.Empty;
+    public string Status { get; init; } = string.Empty;
+    public string Department { get; init; } = string.Empty;
+    public string LatestEvent { get; init; } = string.Empty;
+    public string Closed { get; init; } = string.Empty;
+    public string IncidentAddress => $"{Type}\r\n{Address}";
+    public bool IsOpen { get; init; }
+    public ApiIncidentListItem Incident { get; init; } = new();
+    /// <summary>
+    /// An explicit server value wins. Only when it is null is the flag derived, and then it needs
+    /// an exportable case number plus at least one case number.
+    /// </summary>
+    public bool CanEnterCallDetails => Incident.CanEnterCallDetails ?? (Incident.HasExportableCaseNumber && Incident.IncidentCaseNumbers.Length > 0);
+    public string CloseReportState => CanEnterCallDetails ? Incident.CloseReportStatus : "";
+    /// <summary>
+    /// "None" and empty both count as having no status.
+    /// </summary>
+    public bool HasCloseReportStatus => CanEnterCallDetails && CloseReportState is not ("None" or "");
+    public string CloseReportAction => CanEnterCallDetails ? "Enter Call Details" : "";
+
+    public long? CallId => Incident.CallId;
+
+    /// <summary>
+    /// Rows built by ForCall keep the incident Id, so a row is only unique by incident id plus call
+    /// id.
+    /// </summary>
+    public (long IncidentId, long? CallId) Key => (Id, CallId);
+
+    public IncidentGridRow ForCall(long? callId, string? caseNumber = null)
+    {
+        // The JSON round trip gives a separate object, so setting CallId and the case numbers
+        // below leaves this row's Incident unchanged.
+        var clone = JsonSerializer.Deserialize<ApiIncidentListItem>(JsonSerializer.Serialize(Incident))!;
+        clone.CallId = callId;
+        if (!string.IsNullOrWhiteSpace(caseNumber))
+        {
+            clone.CaseNumber = caseNumber;
+            clone.IncidentCaseNumbers = [caseNumber];
+        }
+
+        return FromIncident(clone);
+    }
+
+    /// <summary>
+    /// With no case numbers the external incident id is shown instead. Otherwise ["A1", "B2"] shows
+    /// as "A1, B2".
+    /// </summary>
+    public static IncidentGridRow FromIncident(ApiIncidentListItem item) => new()
+    {
+        Id = item.Id,
+        Cases = item.IncidentCaseNumbers.Length == 0 ? item.ExternalIncidentId : string.Join(", ", item.IncidentCaseNumbers),
+        Type = Display(item.Type),
+        Priority = Display(item.Priority),
+        Address = Display(item.Address),
+        Status = item.IsOpen ? Display(item.Status, "Open") : "Closed",
+        Department = Display(item.DepartmentName),
+        LatestEvent = FormatDateTime(GetLatestEventUtc(item)),
+        Closed = FormatDateTime(item.ManualClosedAtUtc ?? item.ClosedAtUtc),
+        IsOpen = item.IsOpen,
+        Incident = item
+    };
+
+    private static string Display(string? value, string fallback = "-") => string.IsNullOrWhiteSpace(value) ? fallback : value;
+    private static string FormatDateTime(DateTime? value) => value is null ? "-" : value.Value.ToLocalTime().ToString("MM/dd/yyyy HH:mm");
+
+    /// <summary>
+    /// Latest of the updated, closed and dispatched times. The nullable ones only count when set.
+    /// Example: updated 10:00, closed 11:30, dispatched 09:00 gives 11:30.
+    /// </summary>
+    public static DateTime GetLatestEventUtc(ApiIncidentListItem item)
+    {
+        var latest = item.UpdatedAtUtc;
+
+        if (item.ClosedAtUtc is not null && item.ClosedAtUtc.Value > latest)
+        {
+            latest = item.ClosedAtUtc.Value;
+        }
+
+        if (item.DispatchedAtUtc is not null && item.DispatchedAtUtc.Value > latest)
+        {
+            latest = item.DispatchedAtUtc.Value;
+        }
+
+        return latest;
+    }
+}
+
+/// <summary>
+/// Borderless full-screen WebView2 window on a configured monitor. It keeps navigation on the
+/// configured page, fills in the login form when one appears, and runs a watchdog that reloads idle
+/// or stalled pages.
+/// </summary>
+internal sealed class ExternalWebForm : Form
+{
+    private readonly WebView2 _webView = new();
+    private readonly Label _status = new();
+    private readonly string _userDataFolder;
+    private CancellationTokenSource? _watchdogCts;
+    private AppSettings _settings;
+    private string _initialUrl;
+    private bool _initialized;
+    private bool _sawNonInitialUrl;
+    private bool _reloginInProgress;
+    private DateTime _lastSuccessfulNavUtc = DateTime.MinValue;
+    private DateTime _lastReloginAttemptUtc = DateTime.MinValue;
+    private DateTime _lastDomainEnforceUtc = DateTime.MinValue;
+
+    public ExternalWebForm(AppSettings settings, string userDataFolder)
+    {
+        _settings = settings.Clone();
+        _initialUrl = NormalizeUrl(_settings.ExternalWebPageUrl);
+        _userDataFolder = userDataFolder;
+
+        Text = "DrataBex Desk · Station Display";
+        // Manual start position lets the Bounds set in MoveToSelectedMonitor decide where the
+        // window opens.
+        StartPosition = FormStartPosition.Manual;
+        FormBorderStyle = FormBorderStyle.None;
+        BackColor = Color.Black;
+        KeyPreview = true;
+
+        MoveToSelectedMonitor();
+        BuildLayout();
+
+        // The watchdog starts only after initialization and the first navigation have been
+        // awaited, and it also starts when initialization failed.
+        Load += async (_, _) =>
+        {
+            await InitializeWebViewAsync();
+            StartWatchdog();
+        };
+
+        FormClosed += (_, _) => StopWatchdog();
+        KeyDown += OnKeyDown;
+    }
+
+    public void ApplySettings(AppSettings settings)
+    {
+        _settings = settings.Clone();
+        _initialUrl = NormalizeUrl(_settings.ExternalWebPageUrl);
+        // Reset so that reaching the new start URL is not taken as a return from another page,
+        // which would trigger a relogin.
+        _sawNonInitialUrl = false;
+        MoveToSelectedMonitor();
+
+        // Before initialization the Load handler navigates, and by then it already uses these
+        // settings.
+        if (_initialized && _webView.CoreWebView2 is not null)
+        {
+            _ = NavigateAndLoginIfNeededAsync();
+            StartWatchdog();
+        }
+    }
+
+    public static bool TryNormalizeUrl(string? url, out string normalizedUrl, out string error)
+    {
+        normalizedUrl = string.Empty;
+        error = string.Empty;
+
+        if (string.IsNullOrWhiteSpace(url))
+        {
+            error = "Display page URL is required.";
+            return false;
+        }
+
+        normalizedUrl = NormalizeUrl(url);
+        if (!Uri.TryCreate(normalizedUrl, UriKind.Absolute, out var uri) ||
+            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        {
+            error = "Display page URL must be a valid HTTP or HTTPS address.";
+            return false;
+        }
+
+        return true;
+    }
+
+    public async Task ReloadAsync()
+    {
+        if (_webView.CoreWebView2 is null) return;
+        // Navigating to the current source goes through the timeout-bounded helper rather than a
+        // plain reload.
+        await NavigateWebView2Async(_webView.CoreWebView2.Source);
+    }
+
+    public async Task ReloginAsync()
+    {
+        if (HasLoginSettings)
+        {
+            await NavigateAndLoginIfNeededAsync();
+            return;
+        }
+
+        await ReloadAsync();
+    }
+
+    public async Task ClearSessionAndReloginAsync()
+    {
+        await ClearWebSessionAsync();
+        await ReloginAsync();
+    }
+
+    private void BuildLayout()
+    {
+        _webView.Dock = DockStyle.Fill;
+        _webView.DefaultBackgroundColor = Color.Black;
+        Controls.Add(_webView);
+
+        _status.Dock = DockStyle.Top;
+        _status.Height = 42;
+        _status.BackColor = Color.FromArgb(16, 35, 63);
+        _status.ForeColor = Color.White;
+        _status.TextAlign = ContentAlignment.MiddleLeft;
+        _status.Padding = new Padding(16, 0, 16, 0);
+        _status.Visible = false;
+        Controls.Add(_status);
+        // The top-docked status label is brought to the front so it is laid out first. The WebView
+        // then fills the remaining area below it.
+        _status.BringToFront();
+    }
+
+    private async Task InitializeWebViewAsync()
+    {
+        if (_initialized) return;
+
+        try
+        {
+            ShowStatus("Loading kiosk display...");
+            Directory.CreateDirectory(_userDataFolder);
+
+            var environment = await CoreWebView2Environment.CreateAsync(
+                userDataFolder: _userDataFolder);
+
+            await _webView.EnsureCoreWebView2Async(environment);
+            ConfigureWebView();
+
+            // Set before the first navigation, so ApplySettings can navigate even if that
+            // navigation fails.
+            _initialized = true;
+            await NavigateAndLoginIfNeededAsync();
+        }
+        catch (Exception ex)
+        {
+            ShowStatus($"Kiosk display failed to load: {ex.Message}");
+        }
+    }
+
+    private void ConfigureWebView()
+    {
+        var core = _webView.CoreWebView2;
+        if (core is null) return;
+
+        core.Settings.IsStatusBarEnabled = false;
+
+        core.NavigationStarting += (_, _) =>
+        {
+            ShowStatus("Loading kiosk display...");
+        };
+
+        // Every completed navigation, including ones the helper starts, passes through
+        // OnNavigatedAsync for the allowlist and relogin checks.
+        core.NavigationCompleted += async (_, e) =>
+        {
+            if (e.IsSuccess)
+            {
+                HideStatus();
+                // This timestamp feeds the watchdog's five-minute stall check.
+                _lastSuccessfulNavUtc = DateTime.UtcNow;
+            }
+            else
+            {
+                ShowStatus($"Kiosk display navigation failed: {e.WebErrorStatus}");
+            }
+
+            await OnNavigatedAsync(core.Source);
+        };
+
+        core.ProcessFailed += (_, e) =>
+        {
+            ShowStatus($"Kiosk display process failed: {e.ProcessFailedKind}");
+        };
+    }
+
+    private async Task NavigateAndLoginIfNeededAsync()
+    {
+        _initialUrl = NormalizeUrl(_settings.ExternalWebPageUrl);
+        // One retry after 1.2 seconds. If both attempts fail, no login is attempted.
+        var (ok, _) = await NavigateWebView2Async(_initialUrl);
+        if (!ok)
+        {
+            await Task.Delay(1200);
+            (ok, _) = await NavigateWebView2Async(_initialUrl);
+        }
+        if (!ok) return;
+        if (!HasLoginSettings) return;
+
+        // Auto-fill only runs when all four login elements exist. Any other page is left
+        // untouched.
+        var hasLoginForm = await EvalBoolAsync("""
+            (function(){
+              const a = document.querySelector('input[name="Input.Agency"]');
+              const u = document.querySelector('input[name="Input.Username"]');
+              const p = document.querySelector('input[name="Input.Password"]');
+              const b = document.querySelector('button[name="Input.button"][value="login"]');
+              return !!(a && u && p && b);
+            })();
+            """);
+
+        if (!hasLoginForm) return;
+
+        // JSON serialization turns each value into a quoted string literal, so quotes or
+        // backslashes in a value are escaped instead of ending the literal.
+        var agency = ToJsString(_settings.KioskLoginAgency);
+        var user = ToJsString(_settings.KioskLoginUserName);
+        var pass = ToJsString(_settings.KioskLoginPassword);
+
+        // In this $$ raw string, single braces stay literal JavaScript and double braces insert
+        // the values.
+        var script = $$"""
+            (function() {
+              const a = document.querySelector('input[name="Input.Agency"]');
+              const u = document.querySelector('input[name="Input.Username"]');
+              const p = document.querySelector('input[name="Input.Password"]');
+              const b = document.querySelector('button[name="Input.button"][value="login"]');
+              if(a) a.value = {{agency}};
+              if(u) u.value = {{user}};
+              if(p) p.value = {{pass}};
+              if(b) b.click();
+            })();
+            """;
+
+        await _webView.CoreWebView2.ExecuteScriptAsync(script);
+    }
+
+    /// <summary>
+    /// Navigates and awaits its own completion event. It returns false with a null status on
+    /// timeout (25 s by default) or when there is no WebView.
+    /// </summary>
+    private async Task<(bool Success, CoreWebView2WebErrorStatus? ErrorStatus)> NavigateWebView2Async(string url, int timeoutMs = 25000)
+    {
+        if (_webView.CoreWebView2 is null)
+        {
+            return (false, null);
+        }
+
+        url = NormalizeUrl(string.IsNullOrWhiteSpace(url) ? _initialUrl : url);
+        // RunContinuationsAsynchronously keeps the awaiting code from running inline inside the
+        // WebView event handler.
+        var tcs = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        void Handler(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            // The handler unsubscribes itself, so each call reacts to one completion only.
+            _webView.CoreWebView2.NavigationCompleted -= Handler;
+            tcs.TrySetResult(e);
+        }
+
+        _webView.CoreWebView2.NavigationCompleted += Handler;
+        _webView.CoreWebView2.Navigate(url);
+
+        var timeout = Task.Delay(timeoutMs);
+        var completed = await Task.WhenAny(tcs.Task, timeout);
+        if (completed != tcs.Task)
+        {
+            _webView.CoreWebView2.NavigationCompleted -= Handler;
+            return (false, null);
+        }
+
+        var navArgs = await tcs.Task;
+        if (navArgs.IsSuccess)
+        {
+            return (true, null);
+        }
+
+        return (false, navArgs.WebErrorStatus);
+    }
+
+    private async Task OnNavigatedAsync(string? url)
+    {
+        url = (url ?? string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(_initialUrl))
+        {
+            return;
+        }
+
+        // Leaving the start URL once arms the relogin further down.
+        var isInitial = IsSameOrStartsWith(url, _initialUrl);
+        if (!isInitial)
+        {
+            _sawNonInitialUrl = true;
+        }
+
+        // An empty fragment turns the allowlist off, and the start URL always passes.
+        var allowedFragment = _settings.KioskAllowedUrlFragment.Trim();
+        if (!string.IsNullOrWhiteSpace(allowedFragment)
+            && !url.Contains(allowedFragment, StringComparison.OrdinalIgnoreCase)
+            && !isInitial)
+        {
+            // Soft allowlist enforcement: if a user escapes the configured external page and lands on a
+            // different host/path fragment, bring them back to the configured kiosk URL.
+            // We keep a short cooldown to avoid tight loops while the page is loading/transitioning.
+            if (DateTime.UtcNow - _lastDomainEnforceUtc > TimeSpan.FromSeconds(2))
+            {
+                // The timestamp is set before awaiting, because the redirect's own completion
+                // re-enters this method while it runs.
+                _lastDomainEnforceUtc = DateTime.UtcNow;
+                await NavigateWebView2Async(_initialUrl);
+            }
+
+            return;
+        }
+
+        // When login credentials are configured and we've already navigated away from the
+        // configured external page once, clear the session and re-login so the kiosk behaves
+        // like a fresh browser session.
+        //
+        // This is intentionally conservative about loops (cooldown + single in-flight flag).
+        if (_sawNonInitialUrl
+            && isInitial
+            && !_reloginInProgress
+            && DateTime.UtcNow - _lastReloginAttemptUtc > TimeSpan.FromSeconds(15)
+            && HasLoginSettings)
+        {
+            // Both are set before the awaits, since the navigations inside re-enter this handler.
+            // The flag and the 15-second cooldown block a nested relogin.
+            _lastReloginAttemptUtc = DateTime.UtcNow;
+            _reloginInProgress = true;
+
+            try
+            {
+                await ClearWebSessionAsync();
+                await NavigateAndLoginIfNeededAsync();
+            }
+            finally
+            {
+                _reloginInProgress = false;
+            }
+        }
+    }
+
+    private void StartWatchdog()
+    {
+        // Stops any earlier loop, so repeated ApplySettings calls never leave two watchdogs
+        // running.
+        StopWatchdog();
+        _watchdogCts = new CancellationTokenSource();
+        _ = RunWatchdogAsync(_watchdogCts.Token);
+    }
+
+    private void StopWatchdog()
+    {
+        _watchdogCts?.Cancel();
+        _watchdogCts?.Dispose();
+        _watchdogCts = null;
+    }
+
+    private async Task RunWatchdogAsync(CancellationToken cancellationToken)
+    {
+        using var periodic = new PeriodicTimer(TimeSpan.FromSeconds(10));
+        // The periodic reload counts from the start of the watchdog, not from the last navigation.
+        var lastPeriodicReloadUtc = DateTime.UtcNow;
+
+        try
+        {
+            while (await periodic.WaitForNextTickAsync(cancellationToken))
+            {
+                // Read on every tick so new settings apply. The value is clamped to 1 to 1440
+                // minutes, so 0 reloads about every minute. With 10-second ticks, a reload can
+                // come up to 10 s late.
+                var reloadEvery = TimeSpan.FromMinutes(Math.Clamp(_settings.KioskReloadMinutes, 1, 1440));
+                if (DateTime.UtcNow - lastPeriodicReloadUtc > reloadEvery)
+                {
+                    await RunOnUiThreadAsync(ReloadAsync);
+                    lastPeriodicReloadUtc = DateTime.UtcNow;
+                }
+
+                // MinValue means no successful navigation has happened yet, so the stall reload
+                // waits for a first success. Resetting the timestamp afterwards keeps it from
+                // firing on every tick.
+                if (_lastSuccessfulNavUtc != DateTime.MinValue
+                    && DateTime.UtcNow - _lastSuccessfulNavUtc > TimeSpan.FromMinutes(5))
+                {
+                    await RunOnUiThreadAsync(ReloadAsync);
+                    _lastSuccessfulNavUtc = DateTime.UtcNow;
+                }
+
+                // Counts as unhealthy while the document is still loading or the script throws. It
+                // is also false with no WebView or a disposed form, and the reload is then a
+                // no-op.
+                var healthy = await RunOnUiThreadAsync(() => EvalBoolAsync("""
+                    (function(){
+                      try { return document && document.readyState && document.readyState !== 'loading'; }
+                      catch(e){ return false; }
+                    })();
+                    """));
+
+                if (!healthy)
+                {
+                    await RunOnUiThreadAsync(ReloadAsync);
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // expected
+        }
+    }
+
+    private bool HasLoginSettings =>
+        !string.IsNullOrWhiteSpace(_settings.KioskLoginAgency)
+        && !string.IsNullOrWhiteSpace(_settings.KioskLoginUserName)
+        && !string.IsNullOrWhiteSpace(_settings.KioskLoginPassword);
+
+    private void MoveToSelectedMonitor()
+    {
+        var screens = Screen.AllScreens;
+        // An out-of-range index goes to the nearest monitor. With two monitors, 3 uses index 1 and
+        // -1 uses index 0. Math.Max keeps the upper bound at least 0.
+        var requestedIndex = Math.Clamp(_settings.KioskMonitorIndex, 0, Math.Max(0, screens.Length - 1));
+        var target = screens[requestedIndex];
+
+        // The window is set to Normal first so the new Bounds apply. Maximizing then fills that
+        // monitor, and with no border it covers the whole screen.
+        WindowState = FormWindowState.Normal;
+        Bounds = target.Bounds;
+        WindowState = FormWindowState.Maximized;
+    }
+
+    private async Task ClearWebSessionAsync()
+    {
+        if (_webView.CoreWebView2 is null) return;
+
+        // Each clearing step catches its own failure, so one failing step does not skip the rest.
+        try
+        {
+            _webView.CoreWebView2.CookieManager.DeleteAllCookies();
+        }
+        catch
+        {
+            // non-fatal
+        }
+
+        try
+        {
+            await _webView.CoreWebView2.Profile.ClearBrowsingDataAsync();
+        }
+        catch
+        {
+            // non-fatal
+        }
+
+        try
+        {
+            // Runs inside the current page, so it only clears storage and service workers of that
+            // page's origin.
+            await _webView.CoreWebView2.ExecuteScriptAsync("""
+                (async function(){
+                    try { localStorage && localStorage.clear && localStorage.clear(); } catch(e){}
+                    try { sessionStorage && sessionStorage.clear && sessionStorage.clear(); } catch(e){}
+                    try {
+                        if (navigator.serviceWorker && navigator.serviceWorker.getRegistrations) {
+                            const regs = await navigator.serviceWorker.getRegistrations();
+                            for (const r of regs) { try { await r.unregister(); } catch(e){} }
+                        }
+                    } catch(e){}
+                    return true;
+                })();
+                """);
+        }
+        catch
+        {
+            // non-fatal
+        }
+    }
+
+    private async Task<bool> EvalBoolAsync(string js)
+    {
+        if (_webView.CoreWebView2 is null) return false;
+        var raw = await _webView.CoreWebView2.ExecuteScriptAsync(js);
+
+        // ExecuteScriptAsync returns JSON text (e.g. "true"/"false") with quotes for strings.
+        return string.Equals(raw?.Trim().Trim('"'), "true", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Runs the action on the UI thread. The returned task completes when the async action
+    /// finishes, not when BeginInvoke has queued it. A disposed form yields an already completed
+    /// task.
+    /// </summary>
+    private Task RunOnUiThreadAsync(Func<Task> action)
+    {
+        if (IsDisposed)
+        {
+            return Task.CompletedTask;
+        }
+
+        if (!InvokeRequired)
+        {
+            return action();
+        }
+
+        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        BeginInvoke(new Action(async () =>
+        {
+            try
+            {
+                await action();
+                tcs.SetResult();
+            }
+            catch (Exception exc)
+            {
+                tcs.SetException(exc);
+            }
+        }));
+
+        return tcs.Task;
+    }
+
+    private Task<T> RunOnUiThreadAsync<T>(Func<Task<T>> action)
+    {
+        if (IsDisposed)
+        {
+            // A disposed form yields default, which is false for the health check.
+            return Task.FromResult<T>(default!);
+        }
+
+        if (!InvokeRequired)
+        {
+            return action();
+        }
+
+        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        BeginInvoke(new Action(async () =>
+        {
+            try
+            {
+                var result = await action();
+                tcs.SetResult(result);
+            }
+            catch (Exception exc)
+            {
+                tcs.SetException(exc);
+            }
+        }));
+
+        return tcs.Task;
+    }
+
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyCode == Keys.Escape)
+        {
+            // Closing raises FormClosed, which stops the watchdog.
+            Close();
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Control && e.KeyCode == Keys.R)
+        {
+            _ = ReloadAsync();
+            e.Handled = true;
+        }
+    }
+
+    private static bool IsSameOrStartsWith(string actualUrl, string expectedRoot)
+    {
+        actualUrl = actualUrl.TrimEnd('/');
+        expectedRoot = expectedRoot.TrimEnd('/');
+        return actualUrl.Equals(expectedRoot, StringComparison.OrdinalIgnoreCase)
+            || actualUrl.StartsWith(expectedRoot + "/", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static string NormalizeUrl(string? url)
+    {
+        var clean = (url ?? string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(clean)) return "about:blank";
+        if (!clean.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+            && !clean.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        {
+            clean = "https://" + clean;
+        }
+
+        return clean;
+    }
+
+    private static string ToJsString(string value)
+    {
+        return JsonSerializer.Serialize(value ?? string.Empty);
+    }
+
+    private void ShowStatus(string message)
+    {
+        if (IsDisposed) return;
+        _status.Text = message;
+        _status.Visible = true;
+        _status.BringToFront();
+    }
+
+    private void HideStatus()
+    {
+        _status.Visible = false;
+    }
+}
