@@ -542,8 +542,8 @@ internal sealed class DrataBexApiClient : IDisposable
         var partialPath = destinationPath + ".download";
         try
         {
-            await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var destination = new FileStream(
+            using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+            using (var destination = new FileStream(
                 partialPath,
                 FileMode.Create,
                 FileAccess.Write,

@@ -32,4 +32,8 @@ public static class MemberAssignments
     /// <summary>Every assignable value: the operations groups, then "Command", then the command
     /// roles.</summary>
     public static readonly string[] Values = Operations.Concat(new[] { "Command" }).Concat(Command).ToArray();
+
+    /// <summary>No list is valid; a list is valid when every entry is one of Values.</summary>
+    public static bool Valid(string[]? assignments) =>
+        assignments is null || assignments.All(Values.Contains);
 }
