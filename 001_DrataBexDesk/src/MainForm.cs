@@ -10,12 +10,145 @@ using System.Threading;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using DrataBex.Contracts.Incidents;
+using DrataBex.Desk.Services;
 using Timer = System.Windows.Forms.Timer;
 using FormOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using FormSaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using FormFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace DrataBex.Desk;
+
+/// <summary>
+/// The desk program's main window: the incident list, open incidents first, refreshed every
+/// PollingSeconds, with a status line that tells when it last refreshed or why it failed.
+/// </summary>
+internal sealed class MainForm : Form
+{
+    private readonly AppSettings _settings;
+    private readonly DrataBexApiClient _api;
+    private readonly DataGridView _grid = new()
+    {
+        Dock = DockStyle.Fill,
+        AutoGenerateColumns = false,
+        ReadOnly = true,
+        AllowUserToAddRows = false,
+        AllowUserToDeleteRows = false,
+        AllowUserToResizeRows = false,
+        SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+        MultiSelect = false,
+        RowHeadersVisible = false,
+        BackgroundColor = DesktopTheme.Canvas,
+        BorderStyle = BorderStyle.None,
+        AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
+        AccessibleName = "Incidents"
+    };
+    private readonly ToolStrip _toolbar = new() { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(8, 4, 8, 4) };
+    private readonly ToolStripStatusLabel _status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly Timer _pollTimer = new();
+    /// <summary>
+    /// Open rows seen so far, by incident and call. Null until the first successful refresh, so the
+    /// incidents already open at start do not ring.
+    /// </summary>
+    private HashSet<(long IncidentId, long? CallId)>? _knownOpen;
+    private List<IncidentGridRow> _rows = [];
+    private bool _refreshing;
+
+    public MainForm(AppSettings settings, DrataBexApiClient api)
+    {
+        _settings = settings;
+        _api = api;
+        Text = "DrataBex Desk";
+        Size = new Size(1280, 760);
+        MinimumSize = new Size(900, 500);
+        StartPosition = FormStartPosition.CenterScreen;
+        Font = DesktopTheme.Font(9.5f);
+        BackColor = DesktopTheme.Canvas;
+
+        _grid.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
+        _grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(214, 228, 245);
+        _grid.DefaultCellStyle.SelectionForeColor = DesktopTheme.Navy;
+        _grid.ColumnHeadersDefaultCellStyle.Font = DesktopTheme.Font(9.5f, true);
+        _grid.Columns.AddRange(
+            Column(nameof(IncidentGridRow.CaseReceived), "Case / Received", 150),
+            Column(nameof(IncidentGridRow.IncidentAddress), "Type / Address", 300),
+            Column(nameof(IncidentGridRow.Priority), "Priority", 80),
+            Column(nameof(IncidentGridRow.Status), "Status", 90),
+            Column(nameof(IncidentGridRow.Department), "Department", 140),
+            Column(nameof(IncidentGridRow.LatestEvent), "Latest event", 130),
+            Column(nameof(IncidentGridRow.Closed), "Closed", 130),
+            Column(nameof(IncidentGridRow.CloseReportState), "Close report", 110),
+            new DataGridViewLinkColumn { DataPropertyName = nameof(IncidentGridRow.CloseReportAction), HeaderText = "Action", Width = 140 });
+        _grid.CellFormatting += (_, e) =>
+        {
+            // Closed incidents are greyed, so the open ones stand out.
+            if (e.RowIndex >= 0 && e.RowIndex < _rows.Count && !_rows[e.RowIndex].IsOpen) e.CellStyle.ForeColor = DesktopTheme.Muted;
+        };
+
+        var refresh = new ToolStripButton("Refresh");
+        refresh.Click += async (_, _) => await RefreshIncidentsAsync();
+        _toolbar.Items.Add(refresh);
+
+        var statusStrip = new StatusStrip();
+        statusStrip.Items.Add(_status);
+        Controls.Add(_grid);
+        Controls.Add(_toolbar);
+        Controls.Add(statusStrip);
+
+        _pollTimer.Interval = Math.Max(1, _settings.PollingSeconds) * 1000;
+        _pollTimer.Tick += async (_, _) => await RefreshIncidentsAsync();
+        Shown += async (_, _) =>
+        {
+            await RefreshIncidentsAsync();
+            _pollTimer.Start();
+        };
+        FormClosed += (_, _) => _pollTimer.Dispose();
+    }
+
+    internal IReadOnlyList<IncidentGridRow> Rows => _rows;
+
+    internal IncidentGridRow? SelectedRow => _grid.CurrentRow?.Index is int index && index < _rows.Count ? _rows[index] : null;
+
+    internal string StatusText => _status.Text;
+
+    private static DataGridViewTextBoxColumn Column(string property, string header, int width) =>
+        new() { DataPropertyName = property, HeaderText = header, Width = width, SortMode = DataGridViewColumnSortMode.NotSortable };
+
+    /// <summary>
+    /// Reloads the list in the API client's order and keeps the selected row. A refresh that is
+    /// still running makes the next tick skip.
+    /// </summary>
+    internal async Task RefreshIncidentsAsync()
+    {
+        if (_refreshing) return;
+        _refreshing = true;
+        try
+        {
+            var incidents = await _api.GetAllIncidentsAsync();
+            var selected = SelectedRow?.Key;
+            _rows = incidents.Select(IncidentGridRow.FromIncident).ToList();
+            _grid.DataSource = _rows;
+            var index = _rows.FindIndex(row => row.Key == selected);
+            if (index >= 0) _grid.CurrentCell = _grid.Rows[index].Cells[0];
+
+            var open = _rows.Where(row => row.IsOpen).Select(row => row.Key).ToHashSet();
+            if (_knownOpen is not null && open.Any(key => !_knownOpen.Contains(key)))
+            {
+                SystemSounds.Exclamation.Play();
+            }
+
+            _knownOpen = [.. _knownOpen ?? [], .. open];
+            _status.Text = $"Updated {DateTime.Now:HH:mm:ss} · {open.Count} open, {_rows.Count - open.Count} closed";
+        }
+        catch (Exception exception)
+        {
+            _status.Text = $"Refresh failed at {DateTime.Now:HH:mm:ss}: {exception.Message}";
+        }
+        finally
+        {
+            _refreshing = false;
+        }
+    }
+}
 
 /// <summary>
 /// One grid row for an incident, or for a single call of it when built through ForCall. Display
