@@ -39,7 +39,6 @@ internal sealed class MainForm : Form
         RowHeadersVisible = false,
         BackgroundColor = DesktopTheme.Canvas,
         BorderStyle = BorderStyle.None,
-        AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
         AccessibleName = "Incidents"
     };
     private readonly ToolStrip _toolbar = new() { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(8, 4, 8, 4) };
@@ -64,7 +63,9 @@ internal sealed class MainForm : Form
         Font = DesktopTheme.Font(9.5f);
         BackColor = DesktopTheme.Canvas;
 
+        // Case and time, and type and address, are two lines in one cell.
         _grid.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
+        _grid.RowTemplate.Height = 44;
         _grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(214, 228, 245);
         _grid.DefaultCellStyle.SelectionForeColor = DesktopTheme.Navy;
         _grid.ColumnHeadersDefaultCellStyle.Font = DesktopTheme.Font(9.5f, true);
