@@ -49,6 +49,9 @@ internal sealed class MainForm : Form
     /// incidents already open at start do not ring.
     /// </summary>
     private HashSet<(long IncidentId, long? CallId)>? _knownOpen;
+    /// <summary>Rows open at the previous refresh, to see which have closed since.</summary>
+    private HashSet<(long IncidentId, long? CallId)> _openBefore = [];
+    private readonly HashSet<(long IncidentId, long? CallId)> _autoPrinted = [];
     private List<IncidentGridRow> _rows = [];
     private bool _refreshing;
 
@@ -88,6 +91,30 @@ internal sealed class MainForm : Form
         var refresh = new ToolStripButton("Refresh");
         refresh.Click += async (_, _) => await RefreshIncidentsAsync();
         _toolbar.Items.Add(refresh);
+        _toolbar.Items.Add(new ToolStripSeparator());
+        AddAction("Import incident JSON", ImportIncidentAsync);
+        AddAction("Members", () => WithSelectedRow(EditMembersAsync));
+        AddAction("Enter Call Details", () => WithSelectedRow(EnterCallDetailsAsync));
+        AddAction("NERIS", () => WithSelectedRow(EditNerisAsync));
+        foreach (var closeReport in new[] { false, true })
+        {
+            var menu = new ToolStripDropDownButton(closeReport ? "Close report" : "Incident report");
+            foreach (var action in Enum.GetValues(typeof(ReportPrintAction)).Cast<ReportPrintAction>())
+            {
+                menu.DropDownItems.Add(action == ReportPrintAction.SavePdf ? "Save PDF" : action.ToString(), null,
+                    async (_, _) => await WithSelectedRow(row => RunReportAsync(row, closeReport, action)));
+            }
+
+            _toolbar.Items.Add(menu);
+        }
+
+        _grid.CellContentClick += async (_, e) =>
+        {
+            if (e.RowIndex >= 0 && e.RowIndex < _rows.Count && _grid.Columns[e.ColumnIndex] is DataGridViewLinkColumn && _rows[e.RowIndex].CanEnterCallDetails)
+            {
+                await EnterCallDetailsAsync(_rows[e.RowIndex]);
+            }
+        };
 
         var statusStrip = new StatusStrip();
         statusStrip.Items.Add(_status);
@@ -138,7 +165,16 @@ internal sealed class MainForm : Form
             }
 
             _knownOpen = [.. _knownOpen ?? [], .. open];
+            var closedSince = _rows.Where(row => !row.IsOpen && _openBefore.Contains(row.Key)).ToArray();
+            _openBefore = open;
             _status.Text = $"Updated {DateTime.Now:HH:mm:ss} · {open.Count} open, {_rows.Count - open.Count} closed";
+            if (_settings.AutoPrintOnClose)
+            {
+                foreach (var row in closedSince.Where(row => _autoPrinted.Add(row.Key)))
+                {
+                    await RunReportAsync(row, closeReport: false, ReportPrintAction.Print);
+                }
+            }
         }
         catch (Exception exception)
         {
@@ -148,6 +184,196 @@ internal sealed class MainForm : Form
         {
             _refreshing = false;
         }
+    }
+    private void AddAction(string text, Func<Task> action)
+    {
+        var button = new ToolStripButton(text);
+        button.Click += async (_, _) => await action();
+        _toolbar.Items.Add(button);
+    }
+
+    private Task WithSelectedRow(Func<IncidentGridRow, Task> action)
+    {
+        if (SelectedRow is { } row) return action(row);
+        MessageBox.Show(this, "Select an incident first.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Runs one incident action; a failure is shown and leaves the list as it was.
+    /// </summary>
+    private async Task Guard(string failure, Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, failure, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+
+    internal async Task ImportIncidentAsync()
+    {
+        using var form = new IncidentImportForm(_api);
+        if (form.ShowDialog(this) == DialogResult.OK) await RefreshIncidentsAsync();
+    }
+
+    internal Task EditMembersAsync(IncidentGridRow row) => Guard("Members unavailable", async () =>
+    {
+        var attendance = await _api.GetAttendanceAsync(row.Id);
+        using var form = new IncidentMembersForm(_api, row.Id, row.Cases, attendance);
+        form.ShowDialog(this);
+    });
+
+    internal Task EditNerisAsync(IncidentGridRow row) => Guard("NERIS unavailable", async () =>
+    {
+        var preparation = await _api.GetNerisPreparationAsync(row.Id);
+        var types = await _api.GetNerisIncidentTypesAsync();
+        using var form = new CloseReportNerisForm(_api, row.Id, preparation, types);
+        form.ShowDialog(this);
+    });
+
+    /// <summary>
+    /// The call details are edited in the attendance dialog, checked, signed by a member and saved
+    /// with the loaded revision. A refused check, a cancelled sign-in or a failed save returns to
+    /// the dialog with the edits in place.
+    /// </summary>
+    internal Task EnterCallDetailsAsync(IncidentGridRow row) => Guard("Call details unavailable", async () =>
+    {
+        var loaded = await _api.GetCloseReportAsync(row.Id, row.CallId);
+        var report = loaded.Report;
+        var units = loaded.AssignedApparatus ?? [];
+        var notes = report.Apparatus.GroupBy(a => a.Identifier, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Note, StringComparer.OrdinalIgnoreCase);
+        var members = loaded.Members;
+        while (true)
+        {
+            using var dialog = new CloseReportAttendanceDialog(_api, members, units, report.Personnel, notes);
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            (members, units, notes) = ([.. dialog.Members], dialog.Units, dialog.Notes.ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase));
+            report.Personnel = dialog.Personnel;
+            report.Apparatus = ReportApparatus(report, units, notes);
+            OfficerAttendance.AssignSingleAttendees(report, units);
+            if (ApparatusAttendance.Validate(report, units) is { } problem)
+            {
+                MessageBox.Show(this, problem, "Check the attendance", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                continue;
+            }
+
+            try
+            {
+                if (await SignInAsync(row.Id) is not { } member) continue;
+                await _api.SaveCloseReportAsync(row.Id, new CloseReportSaveRequest(report, loaded.Revision, null, member.Isn, member.Proof), row.CallId);
+                break;
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show(this, exception.Message, "Call details were not saved", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        await RefreshIncidentsAsync();
+    });
+
+    /// <summary>
+    /// The report keeps the units that someone rides, that carry a note, or that it held before.
+    /// </summary>
+    internal static CloseReportApparatus[] ReportApparatus(CloseReportData report, AssignedApparatusDto[] units, IReadOnlyDictionary<string, string> notes) =>
+    [
+        .. units.Where(u => report.Personnel.Any(p => p.Assignment == "Equipment" && string.Equals(p.Value, u.Identifier, StringComparison.OrdinalIgnoreCase))
+                || notes.TryGetValue(u.Identifier, out var note) && note.Length > 0
+                || report.Apparatus.Any(a => string.Equals(a.Identifier, u.Identifier, StringComparison.OrdinalIgnoreCase)))
+            .GroupBy(u => u.Identifier, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+            .Select(u => new CloseReportApparatus(u.Identifier, u.SeatCount, notes.TryGetValue(u.Identifier, out var note) ? note : "",
+                report.Apparatus.FirstOrDefault(a => string.Equals(a.Identifier, u.Identifier, StringComparison.OrdinalIgnoreCase))?.Assignment))
+    ];
+
+    /// <summary>
+    /// Asks for an ISN and PIN; a member still on the first PIN sets a new one through the same
+    /// sign-in. Null when the member cancels.
+    /// </summary>
+    private async Task<MemberSignInResult?> SignInAsync(long incidentId)
+    {
+        if (PromptSignIn() is not var (isn, pin)) return null;
+        var result = await _api.AuthenticateMemberAsync(incidentId, new MemberSignInRequest(isn, pin));
+        if (result.Status == "PinChangeRequired")
+        {
+            using var change = new MemberPinChangeForm((newPin, confirmPin) =>
+                _api.AuthenticateMemberAsync(incidentId, new MemberSignInRequest(isn, pin, null, newPin, confirmPin)));
+            if (change.ShowDialog(this) != DialogResult.OK) return null;
+            result = change.Identity!;
+        }
+
+        return result.Status == "Authenticated" && result.Proof is not null
+            ? result with { Isn = result.Isn ?? isn }
+            : throw new InvalidOperationException("The member could not be signed in.");
+    }
+
+    private (string Isn, string Pin)? PromptSignIn()
+    {
+        using var form = new Form { Text = "Sign the call details", ClientSize = new Size(420, 260), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
+            StartPosition = FormStartPosition.CenterParent, Font = DesktopTheme.Font(10.5f), BackColor = DesktopTheme.Canvas };
+        TextBox isn = new() { MaxLength = 32 }, pin = new() { MaxLength = 12, UseSystemPasswordChar = true };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 3 };
+        foreach (var height in new[] { 74, 74, 56 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+        layout.Controls.Add(DesktopTheme.Field("ISN *", isn), 0, 0);
+        layout.Controls.Add(DesktopTheme.Field("PIN *", pin), 0, 1);
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
+        Button ok = new() { Text = "Sign in", Width = 112, DialogResult = DialogResult.OK }, cancel = new() { Text = "Cancel", Width = 100, DialogResult = DialogResult.Cancel };
+        DesktopTheme.Button(ok, true); DesktopTheme.Button(cancel, false);
+        buttons.Controls.AddRange([ok, cancel]);
+        layout.Controls.Add(buttons, 0, 2);
+        form.Controls.Add(layout);
+        form.AcceptButton = ok; form.CancelButton = cancel;
+        return form.ShowDialog(this) == DialogResult.OK && isn.Text.Trim().Length > 0 && pin.Text.Length > 0 ? (isn.Text.Trim(), pin.Text) : null;
+    }
+
+    /// <summary>
+    /// Downloads the incident report or the close report, then previews, saves or prints it.
+    /// </summary>
+    internal Task RunReportAsync(IncidentGridRow row, bool closeReport, ReportPrintAction action) => Guard("Report unavailable", async () =>
+    {
+        var report = closeReport
+            ? await _api.DownloadCloseReportPdfAsync(row.Id, _settings.ReportTimeZoneId)
+            : await _api.DownloadIncidentReportPdfAsync(row.Id, _settings.DepartmentCode, _settings.ReportTimeZoneId, callId: row.CallId);
+        switch (action)
+        {
+            case ReportPrintAction.Preview:
+                PreviewPdf(report);
+                break;
+            case ReportPrintAction.SavePdf:
+                using (var dialog = new FormSaveFileDialog { FileName = report.FileName, Filter = "PDF files (*.pdf)|*.pdf", DefaultExt = "pdf" })
+                {
+                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                    File.WriteAllBytes(dialog.FileName, report.Content);
+                    _status.Text = $"Saved {dialog.FileName}";
+                }
+                break;
+            default:
+                await SilentPdfPrinter.PrintAsync(report.Content);
+                _status.Text = $"Printed {report.FileName}";
+                break;
+        }
+    });
+
+    /// <summary>
+    /// Shows the PDF in a WebView2 window from a temporary file, removed when the window closes.
+    /// </summary>
+    private void PreviewPdf(ApiFileDownload report)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"DrataBex-Preview-{Guid.NewGuid():N}.pdf");
+        File.WriteAllBytes(path, report.Content);
+        var web = new WebView2 { Dock = DockStyle.Fill };
+        var window = new Form { Text = report.FileName, Size = new Size(900, 1000), StartPosition = FormStartPosition.CenterParent };
+        window.Controls.Add(web);
+        window.Load += async (_, _) =>
+        {
+            await web.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, Path.Combine(Path.GetTempPath(), "DrataBex.Desk", "PreviewWebView")));
+            web.CoreWebView2!.Navigate(new Uri(path).AbsoluteUri);
+        };
+        window.FormClosed += (_, _) => { try { File.Delete(path); } catch (IOException) { } };
+        window.Show(this);
     }
 }
 

@@ -217,7 +217,7 @@ admin.MapGet("/incidents/{id:long}/close-report", (long id) => WithIncident(id, 
 admin.MapPut("/incidents/{id:long}/close-report", (long id, CloseReportSaveRequest body) => WithIncident(id, i =>
 {
     if (body.Revision != i.ReportRevision) return Fail(409, "The close report was changed elsewhere. Reopen it and try again.");
-    if (ApparatusAttendance.Validate(body.Report, store.AssignedApparatus(i)) is { } problem) return Fail(400, problem);
+    if (ApparatusAttendance.Validate(body.Report, store.AssignedApparatus(i, body.Report)) is { } problem) return Fail(400, problem);
     string actor = body.SubmittedByIsn ?? "desk";
     if (body.MemberProof is not null)
     {
@@ -289,7 +289,7 @@ admin.MapPost("/incidents/{id:long}/attendance-entry", (long id, AttendanceEntry
     report.Personnel = [.. report.Personnel.Where(p => p.MemberId != member.Id), person];
     if (body.Apparatus is not null && !report.Apparatus.Any(a => string.Equals(a.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase)))
         report.Apparatus = [.. report.Apparatus, new CloseReportApparatus(body.Apparatus, store.AssignedApparatus(i).FirstOrDefault(u => string.Equals(u.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase))?.SeatCount ?? 0)];
-    if (ApparatusAttendance.Validate(report, store.AssignedApparatus(i)) is { } problem) return Fail(400, problem);
+    if (ApparatusAttendance.Validate(report, store.AssignedApparatus(i, report)) is { } problem) return Fail(400, problem);
     Record(i, report, member.Name, "Attendance entry");
     return Results.Json(CloseReport(i));
 }));

@@ -196,15 +196,25 @@ public sealed class Store
 
     /// <summary>
     /// The incident's units that are this agency's apparatus, enroute when they have an enroute
-    /// time, plus the agency's personal vehicles.
+    /// time, plus the agency's personal vehicles and the numbered POV slots ("POV #2") that the
+    /// report names.
     /// </summary>
-    public AssignedApparatusDto[] AssignedApparatus(IncidentRecord incident) =>
-    [
-        .. incident.Units.Select(u => (Unit: u, Catalog: Seed.Apparatus.FirstOrDefault(a => !a.IsPov && string.Equals(a.Identifier, u.UnitIdentifier, StringComparison.OrdinalIgnoreCase))))
-            .Where(x => x.Catalog is not null)
-            .Select(x => x.Catalog! with { Enroute = x.Unit.EnrouteAtUtc is not null || x.Unit.ArrivedAtUtc is not null, EnrouteAtUtc = x.Unit.EnrouteAtUtc }),
-        .. Seed.Apparatus.Where(a => a.IsPov).Select(a => a with { Enroute = true }),
-    ];
+    public AssignedApparatusDto[] AssignedApparatus(IncidentRecord incident, CloseReportData? report = null)
+    {
+        report ??= incident.Report;
+        var povs = Seed.Apparatus.Where(a => a.IsPov).Select(a => a with { Enroute = true }).ToArray();
+        var slots = report.Apparatus.Select(a => a.Identifier).Concat(report.Personnel.Where(p => p.Assignment == "Equipment").Select(p => p.Value))
+            .Select(id => (Id: id, Pov: povs.FirstOrDefault(p => string.Equals(OfficerAttendance.PovBase(id), p.Identifier, StringComparison.OrdinalIgnoreCase))))
+            .Where(x => x.Pov is not null).GroupBy(x => x.Id, StringComparer.OrdinalIgnoreCase).Select(g => g.First().Pov! with { Identifier = g.First().Id });
+        return
+        [
+            .. incident.Units.Select(u => (Unit: u, Catalog: Seed.Apparatus.FirstOrDefault(a => !a.IsPov && string.Equals(a.Identifier, u.UnitIdentifier, StringComparison.OrdinalIgnoreCase))))
+                .Where(x => x.Catalog is not null)
+                .Select(x => x.Catalog! with { Enroute = x.Unit.EnrouteAtUtc is not null || x.Unit.ArrivedAtUtc is not null, EnrouteAtUtc = x.Unit.EnrouteAtUtc }),
+            .. povs,
+            .. slots,
+        ];
+    }
 
     public static string? Text(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
