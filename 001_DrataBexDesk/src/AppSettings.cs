@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DrataBex.Desk;
 
@@ -12,6 +13,16 @@ internal sealed class AppSettings
 
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ELVARIA", "IAR.Desktop", "settings.json");
+
+    /// <summary>The file these settings came from and are saved to.</summary>
+    [JsonIgnore]
+    public string FilePath { get; private set; } = DefaultPath;
+
+    /// <summary>This installation's id for managed check-in, made at the first check-in.</summary>
+    public string DeviceId { get; set; } = "";
+
+    /// <summary>The version of the managed settings last applied.</summary>
+    public long ManagedSettingsVersion { get; set; }
 
     public int PollingSeconds { get; set; } = 5;
     public bool AutoPrintOnClose { get; set; } = true;
@@ -46,16 +57,17 @@ internal sealed class AppSettings
     public static AppSettings Load(string? path = null)
     {
         path ??= DefaultPath;
-        return File.Exists(path)
+        var settings = File.Exists(path)
             ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), JsonOptions) ?? new AppSettings()
             : new AppSettings();
+        settings.FilePath = path;
+        return settings;
     }
 
-    public void Save(string? path = null)
+    public void Save()
     {
-        path ??= DefaultPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(this, JsonOptions));
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOptions));
     }
 
     public AppSettings Clone() => (AppSettings)MemberwiseClone();

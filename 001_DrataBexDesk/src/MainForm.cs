@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Drawing.Drawing2D;
@@ -44,6 +45,9 @@ internal sealed class MainForm : Form
     private readonly ToolStrip _toolbar = new() { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(8, 4, 8, 4) };
     private readonly ToolStripStatusLabel _status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly Timer _pollTimer = new();
+    private readonly Timer _checkInTimer = new() { Interval = 5 * 60 * 1000 };
+    private readonly HashSet<string> _updateRequests = [];
+    private ExternalWebForm? _display;
     /// <summary>
     /// Open rows seen so far, by incident and call. Null until the first successful refresh, so the
     /// incidents already open at start do not ring.
@@ -108,6 +112,16 @@ internal sealed class MainForm : Form
             _toolbar.Items.Add(menu);
         }
 
+        var display = new ToolStripDropDownButton("Station display");
+        display.DropDownItems.Add("Open", null, (_, _) => OpenStationDisplay());
+        display.DropDownItems.Add("Reload", null, async (_, _) => await WithDisplay(d => d.ReloadAsync()));
+        display.DropDownItems.Add("Relogin", null, async (_, _) => await WithDisplay(d => d.ReloginAsync()));
+        display.DropDownItems.Add("Clear session and relogin", null, async (_, _) => await WithDisplay(d => d.ClearSessionAndReloginAsync()));
+        _toolbar.Items.Add(display);
+        var settingsButton = new ToolStripButton("Settings");
+        settingsButton.Click += (_, _) => OpenSettings();
+        _toolbar.Items.Add(settingsButton);
+
         _grid.CellContentClick += async (_, e) =>
         {
             if (e.RowIndex >= 0 && e.RowIndex < _rows.Count && _grid.Columns[e.ColumnIndex] is DataGridViewLinkColumn && _rows[e.RowIndex].CanEnterCallDetails)
@@ -124,12 +138,131 @@ internal sealed class MainForm : Form
 
         _pollTimer.Interval = Math.Max(1, _settings.PollingSeconds) * 1000;
         _pollTimer.Tick += async (_, _) => await RefreshIncidentsAsync();
+        _checkInTimer.Tick += async (_, _) => await CheckInAsync();
         Shown += async (_, _) =>
         {
+            if (_settings.OpenExternalWebPageOnStartup) OpenStationDisplay();
             await RefreshIncidentsAsync();
             _pollTimer.Start();
+            await CheckInAsync();
+            _checkInTimer.Start();
         };
-        FormClosed += (_, _) => _pollTimer.Dispose();
+        FormClosed += (_, _) =>
+        {
+            _pollTimer.Dispose();
+            _checkInTimer.Dispose();
+        };
+    }
+
+    internal ExternalWebForm? StationDisplay => _display is { IsDisposed: false } ? _display : null;
+
+    /// <summary>
+    /// Opens the station display on its monitor, or brings the open one forward.
+    /// </summary>
+    internal void OpenStationDisplay()
+    {
+        if (StationDisplay is { } open)
+        {
+            open.Activate();
+            return;
+        }
+
+        _display = new ExternalWebForm(_settings, Path.Combine(Path.GetDirectoryName(AppSettings.DefaultPath)!, "StationDisplay"));
+        _display.Show();
+    }
+
+    private Task WithDisplay(Func<ExternalWebForm, Task> action) =>
+        StationDisplay is { } display ? Guard("Station display", () => action(display)) : Task.CompletedTask;
+
+    private void OpenSettings()
+    {
+        using var license = new DesktopLicenseService();
+        using var form = new SettingsForm(_settings, license, new WindowsAutoStartService());
+        if (form.ShowDialog(this) == DialogResult.OK) StationDisplay?.ApplySettings(_settings);
+    }
+
+    /// <summary>
+    /// Starts a process; the updater is started through this, so that it can be watched.
+    /// </summary>
+    internal Action<ProcessStartInfo> StartUpdater { get; set; } = startInfo =>
+    {
+        Process.Start(startInfo)?.Dispose();
+        Application.Exit();
+    };
+
+    /// <summary>
+    /// Reports this installation, applies newer managed settings and, when the answer asks for an
+    /// update, downloads it and hands it to the updater. A failed check-in waits for the next one.
+    /// </summary>
+    internal async Task CheckInAsync()
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(_settings.DeviceId))
+            {
+                _settings.DeviceId = Guid.NewGuid().ToString("N");
+                _settings.Save();
+            }
+
+            var control = await _api.CheckInAsync(new DesktopCheckIn(_settings.DeviceId, Environment.MachineName, Version, _settings.ManagedSettingsVersion));
+            if (control.SettingsVersion != _settings.ManagedSettingsVersion)
+            {
+                _settings.PollingSeconds = control.Settings.PollingSeconds;
+                _settings.AutoPrintOnClose = control.Settings.AutoPrintOnClose;
+                _settings.PrinterName = control.Settings.PrinterName;
+                _settings.ReportTimeZoneId = control.Settings.ReportTimeZoneId;
+                _settings.KioskReloadMinutes = control.Settings.KioskReloadMinutes;
+                _settings.ManagedSettingsVersion = control.SettingsVersion;
+                _settings.Save();
+                _pollTimer.Interval = Math.Max(1, _settings.PollingSeconds) * 1000;
+                StationDisplay?.ApplySettings(_settings);
+            }
+
+            if (control.UpdateRequestId is { } requestId && _updateRequests.Add(requestId))
+            {
+                await UpdateAsync(requestId);
+            }
+        }
+        catch (Exception)
+        {
+            // The next check-in tries again.
+        }
+    }
+
+    private static string Version => typeof(MainForm).Assembly.GetName().Version!.ToString();
+
+    private async Task UpdateAsync(string requestId)
+    {
+        try
+        {
+            var manifest = await _api.GetDesktopUpdateManifestAsync()
+                ?? throw new InvalidOperationException("No desktop update is on offer.");
+            var folder = Path.Combine(Path.GetTempPath(), "DrataBex.Desk", "Update-" + Guid.NewGuid().ToString("N"));
+            var package = Path.Combine(folder, $"DrataBex.Desk-{manifest.Version}.zip");
+            await _api.DownloadDesktopUpdateFileAsync(manifest.PackageUrl, package);
+            // The updater runs from a copy outside the install folder, which it replaces.
+            var installFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            foreach (var file in Directory.GetFiles(installFolder, "*.dll").Concat(Directory.GetFiles(installFolder, "DrataBex.Desk.Updater.exe*")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), overwrite: true);
+            }
+
+            var updater = Path.Combine(folder, "DrataBex.Desk.Updater.exe");
+            if (!File.Exists(updater)) throw new FileNotFoundException("The updater is not in the install folder.", updater);
+            await _api.ReportManagedUpdateAsync(_settings.DeviceId, new DesktopUpdateAck(requestId, "Started", $"Updating to {manifest.Version}."));
+            StartUpdater(new ProcessStartInfo
+            {
+                FileName = updater,
+                WorkingDirectory = folder,
+                UseShellExecute = true,
+                Arguments = $"--process-id {Process.GetCurrentProcess().Id} --install-directory \"{installFolder}\" --package-path \"{package}\" " +
+                    $"--expected-sha256 {manifest.Sha256} --target-version \"{manifest.Version}\" --launch-after-update"
+            });
+        }
+        catch (Exception exception)
+        {
+            await _api.ReportManagedUpdateAsync(_settings.DeviceId, new DesktopUpdateAck(requestId, "Failed", exception.Message));
+        }
     }
 
     internal IReadOnlyList<IncidentGridRow> Rows => _rows;

@@ -20,14 +20,13 @@ public sealed class IncidentActionTests
 
     private static (MainForm Form, Transport Transport) Window(Func<HttpRequestMessage, string, HttpResponseMessage> answer, AppSettings? settings = null)
     {
-        Ui.Start();
         var transport = new Transport(answer);
         settings ??= new AppSettings();
         return (new MainForm(settings, IncidentListTests.Fixture(transport, settings)), transport);
     }
 
     [Fact]
-    public void ImportRefusesWhatIsNotOneObjectAndSendsOneThatIs()
+    public void ImportRefusesWhatIsNotOneObjectAndSendsOneThatIs() => Ui.Run(async () =>
     {
         var (form, transport) = Window((_, _) => Transport.Json("""{"message":"processed","incidentId":"9"}"""));
         var refusals = new List<string>();
@@ -43,17 +42,17 @@ public sealed class IncidentActionTests
             refusals.AddRange([Try(dialog, "  "), Try(dialog, "not json"), Try(dialog, "[1]")]);
             Try(dialog, """{"externalIncidentId":"EV-9"}""");
         });
-        Ui.Wait(form.ImportIncidentAsync());
+        await form.ImportIncidentAsync();
 
         Assert.Equal("Paste an incident JSON object before processing.", refusals[0]);
         Assert.StartsWith("Invalid JSON: ", refusals[1]);
         Assert.Equal("Incident JSON must contain one JSON object.", refusals[2]);
         Assert.Equal((HttpMethod.Post, "/api/ingest", """{"externalIncidentId":"EV-9"}"""), transport.Requests[0]);
         Assert.Contains(transport.Requests, r => r.Uri.StartsWith("/api/incidents?take=1000&closed=false"));
-    }
+    });
 
     [Fact]
-    public void MembersAreFilteredAssignedAndSavedWithTheRevision()
+    public void MembersAreFilteredAssignedAndSavedWithTheRevision() => Ui.Run(async () =>
     {
         var (form, transport) = Window((request, _) => Transport.Json(request.Method == HttpMethod.Get
             ? $$"""{"members":{{Members}},"assignedIds":[2],"revision":4}""" : "{}"));
@@ -68,11 +67,11 @@ public sealed class IncidentActionTests
             Ui.Click(dialog, "Assign →");
             Ui.Click(dialog, "Save attendance");
         });
-        Ui.Wait(form.EditMembersAsync(Row));
+        await form.EditMembersAsync(Row);
 
         Assert.Equal(["Alex Carter · Chief · ISN 101 · EMT"], shown);
         Assert.Equal((HttpMethod.Put, "/api/desktop-admin/incidents/7/attendance?", """{"assignedIds":[1,2],"revision":4}"""), transport.Requests[^1]);
-    }
+    });
 
     private static string CloseReport(string? personnel = null) => $$"""
         {"report":{"narrative":"Fire out","personnel":[{{personnel}}],"apparatus":[{"identifier":"E-31","seatCount":4,"note":"Pump"}]},
@@ -90,7 +89,7 @@ public sealed class IncidentActionTests
     }
 
     [Fact]
-    public void CallDetailsAreCheckedSignedByAMemberWhoSetsANewPinAndSaved()
+    public void CallDetailsAreCheckedSignedByAMemberWhoSetsANewPinAndSaved() => Ui.Run(async () =>
     {
         var (form, transport) = Window((request, body) => request.Method == HttpMethod.Get ? Transport.Json(CloseReport())
             : request.RequestUri!.AbsolutePath.EndsWith("/member-sign-in") && body.Contains("\"pin\":\"9999\"") ? Transport.Json("""{"message":"The ISN or PIN is not correct."}""", HttpStatusCode.Unauthorized)
@@ -120,7 +119,7 @@ public sealed class IncidentActionTests
                 (boxes[0].Text, boxes[1].Text) = ("2468", "2468");
                 Ui.Click(change, "Save PIN");
             });
-        Ui.Wait(form.EnterCallDetailsAsync(Row));
+        await form.EnterCallDetailsAsync(Row);
 
         Assert.Equal(["Call details were not saved"], messages);
         Assert.Equal("Choose a new PIN of 4–12 digits, other than 1111.", pinError);
@@ -130,10 +129,10 @@ public sealed class IncidentActionTests
         Assert.Contains("\"apparatus\":[{\"identifier\":\"E-31\",\"seatCount\":4,\"note\":\"Pump\",\"assignment\":null}]", save.Body);
         Assert.EndsWith("\"revision\":3,\"changeReason\":null,\"submittedByIsn\":\"102\",\"memberProof\":\"P-1\"}", save.Body);
         Assert.Equal(3, transport.Requests.Count(r => r.Uri.Contains("/member-sign-in")));
-    }
+    });
 
     [Fact]
-    public void CallDetailsThatBreakARuleAreNotSent()
+    public void CallDetailsThatBreakARuleAreNotSent() => Ui.Run(async () =>
     {
         var (form, transport) = Window((_, _) => Transport.Json(CloseReport()));
         string shown = "";
@@ -141,11 +140,11 @@ public sealed class IncidentActionTests
             dialog => { Attend(dialog, 1, "POV-31"); Attend(dialog, 2, "POV-31"); Ui.Click(dialog, "Done"); },
             box => { shown = box.Text; box.Close(); },
             dialog => Ui.Click(dialog, "Cancel"));
-        Ui.Wait(form.EnterCallDetailsAsync(Row));
+        await form.EnterCallDetailsAsync(Row);
 
         Assert.Equal("Check the attendance", shown);
         Assert.All(transport.Requests, r => Assert.Equal(HttpMethod.Get, r.Method));
-    }
+    });
 
     private const string Preparation = """
         {"departmentNerisId":"fd12345678","incidentNumber":"F26-0007","incidentTypes":["FIRE"],"callArrivalUtc":"2026-05-01T10:00:00Z",
@@ -154,7 +153,7 @@ public sealed class IncidentActionTests
         """;
 
     [Fact]
-    public void NerisDataIsCheckedAndSaved()
+    public void NerisDataIsCheckedAndSaved() => Ui.Run(async () =>
     {
         var (form, transport) = Window((request, _) => Transport.Json(request.Method != HttpMethod.Get ? "{}"
             : request.RequestUri!.AbsolutePath.EndsWith("preparation") ? Preparation
@@ -177,16 +176,16 @@ public sealed class IncidentActionTests
             times[2].Value = times[1].Value.AddMinutes(1);
             Ui.Click(dialog, "Save NERIS data");
         });
-        Ui.Wait(form.EditNerisAsync(Row));
+        await form.EditNerisAsync(Row);
 
         Assert.Equal(["Enter the department ID, incident number, incident type, and all three call times.", "Call times must be arrival, answered, then created."], errors);
         var save = transport.Requests.Single(r => r.Method == HttpMethod.Put);
         Assert.Equal("/api/desktop-admin/neris/incidents/7/requirements?", save.Uri);
         Assert.StartsWith("""{"departmentNerisId":"FD12345678","incidentNumber":"F26-0007","incidentTypes":["FIRE"],"callArrivalUtc":"2026-05-01T10:00:00""", save.Body);
-    }
+    });
 
     [Fact]
-    public void AnIncidentThatClosesIsPrintedOnce()
+    public void AnIncidentThatClosesIsPrintedOnce() => Ui.Run(async () =>
     {
         var printed = Path.Combine(Path.GetTempPath(), "printed-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("DRATABEX_PRINT_FOLDER", printed);
@@ -198,15 +197,15 @@ public sealed class IncidentActionTests
             new AppSettings { DepartmentCode = "ST3", ReportTimeZoneId = "UTC" });
         form.Show();
 
-        Ui.Wait(form.RefreshIncidentsAsync());
+        await form.RefreshIncidentsAsync();
         closed = true;
-        Ui.Wait(form.RefreshIncidentsAsync());
-        Ui.Wait(form.RefreshIncidentsAsync());
+        await form.RefreshIncidentsAsync();
+        await form.RefreshIncidentsAsync();
 
         Assert.Equal("%PDF-1.4 report", File.ReadAllText(Assert.Single(Directory.GetFiles(printed))));
         Assert.Equal("/api/desktop/incidents/7/report.pdf?departmentCode=ST3&timeZoneId=UTC&callId=70&includeComments=false",
             Assert.Single(transport.Requests, r => r.Uri.Contains("report.pdf")).Uri);
         form.Close();
         Directory.Delete(printed, recursive: true);
-    }
+    });
 }

@@ -91,7 +91,7 @@ public sealed class SettingsAndLicenseTests : IDisposable
             """);
 
         var settings = AppSettings.Load(path);
-        settings.Save(path);
+        settings.Save();
         var again = AppSettings.Load(path).Clone();
 
         Assert.Equal((30, false, "Bay", "UTC", "ST3", "https://display.example/", "Bay 1", "Hall", "S3", "Station 3", "A", "u", " p ", "display.example", 20, 1, true),

@@ -1,13 +1,39 @@
 using System.Diagnostics;
 using Timer = System.Windows.Forms.Timer;
 
+// Windows Forms under Mono drives one display: the forms of these tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DrataBex.Desk.Tests;
 
 /// <summary>Drives real forms on this thread's message loop, as a user would.</summary>
 internal static class Ui
 {
-    /// <summary>Installs a Windows Forms context, so awaits in the forms resume on this thread.</summary>
-    public static void Start() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    /// <summary>
+    /// Runs a test on a Windows Forms context pumped by this thread, so awaits in the forms and in
+    /// the test resume here, then puts the thread's context back.
+    /// </summary>
+    public static void Run(Action test) => Run(() =>
+    {
+        test();
+        return Task.CompletedTask;
+    });
+
+    public static void Run(Func<Task> test)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            var task = test();
+            Wait(() => task.IsCompleted);
+            task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
 
     private static Timer? _script;
 
@@ -40,8 +66,6 @@ internal static class Ui
             Thread.Sleep(5);
         }
     }
-
-    public static void Wait(Task task) => Wait(() => task.IsCompleted);
 
     public static IEnumerable<T> All<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Array.Empty<T>()).Concat(All<T>(c)));
