@@ -9,7 +9,7 @@ public sealed class IncidentListTests
         new(settings ?? new AppSettings(), transport.Client(), new Uri("http://127.0.0.1:5080/"));
 
     [Fact]
-    public async Task TheMainWindowListsOpenIncidentsFirstMergedByIncidentAndCall()
+    public void TheMainWindowListsOpenIncidentsFirstMergedByIncidentAndCall() => Ui.Run(async () =>
     {
         const string open = """
             {"items":[
@@ -33,10 +33,10 @@ public sealed class IncidentListTests
         Assert.Equal(new DateTime(2026, 5, 1, 10, 30, 0, DateTimeKind.Utc).ToLocalTime().ToString("MM/dd/yyyy HH:mm"), form.Rows[0].LatestEvent);
         Assert.StartsWith("Updated ", form.StatusText);
         Assert.All(transport.Requests, r => Assert.Contains("departmentCode=ST%203&skip=0", r.Uri));
-    }
+    });
 
     [Fact]
-    public async Task AFailedRefreshIsShownOnTheStatusLine()
+    public void AFailedRefreshIsShownOnTheStatusLine() => Ui.Run(async () =>
     {
         var transport = new Transport((_, _) => Transport.Json("""{"message":"down"}""", System.Net.HttpStatusCode.BadGateway));
         using var form = new MainForm(new AppSettings(), Fixture(transport));
@@ -45,7 +45,7 @@ public sealed class IncidentListTests
 
         Assert.Contains("Refresh failed", form.StatusText);
         Assert.Contains("502", form.StatusText);
-    }
+    });
 
     private static ApiIncidentListItem Item() => new()
     {

@@ -30,6 +30,8 @@ public sealed class StationAndManagementTests : IDisposable
                 var context = server.GetContext();
                 lock (served) served.Add(context.Request.Url!.AbsolutePath);
                 var page = System.Text.Encoding.UTF8.GetBytes($"<html><title>Board {context.Request.Url.AbsolutePath}</title></html>");
+                context.Response.ContentLength64 = page.Length;
+                context.Response.KeepAlive = false;
                 context.Response.OutputStream.Write(page, 0, page.Length);
                 context.Response.Close();
             }

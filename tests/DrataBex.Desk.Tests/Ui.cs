@@ -9,30 +9,59 @@ namespace DrataBex.Desk.Tests;
 /// <summary>Drives real forms on this thread's message loop, as a user would.</summary>
 internal static class Ui
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = [];
+
     /// <summary>
-    /// Runs a test on a Windows Forms context pumped by this thread, so awaits in the forms and in
-    /// the test resume here, then puts the thread's context back.
+    /// The one thread that makes and drives every form of these tests: Windows Forms under Mono
+    /// delivers a thread's posted work only on that thread.
     /// </summary>
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
     public static void Run(Action test) => Run(() =>
     {
         test();
         return Task.CompletedTask;
     });
 
+    /// <summary>
+    /// Runs a test on the forms' thread, pumping its messages until the test is done, so awaits in
+    /// the forms and in the test resume there.
+    /// </summary>
     public static void Run(Func<Task> test)
     {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            var task = test();
-            Wait(() => task.IsCompleted);
-            task.GetAwaiter().GetResult();
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
+            try
+            {
+                var task = test();
+                Wait(() => task.IsCompleted);
+                task.GetAwaiter().GetResult();
+            }
+            catch (Exception exception)
+            {
+                error = exception;
+            }
+            finally
+            {
+                done.Set();
+            }
+        });
+        done.Wait();
+        if (error is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
     }
 
     private static Timer? _script;
