@@ -286,7 +286,12 @@ internal sealed class MainForm : Form
         {
             var incidents = await _api.GetAllIncidentsAsync();
             var selected = SelectedRow?.Key;
-            _rows = incidents.Select(IncidentGridRow.FromIncident).ToList();
+            // An incident listed without a call but with several case numbers shows one row per call.
+            _rows = incidents.Select(IncidentGridRow.FromIncident)
+                .SelectMany(row => row.CallId is null && row.Incident.IncidentCaseNumbers.Length > 1
+                    ? row.Incident.IncidentCaseNumbers.Select(caseNumber => row.ForCall(null, caseNumber))
+                    : [row])
+                .ToList();
             _grid.DataSource = _rows;
             var index = _rows.FindIndex(row => row.Key == selected);
             if (index >= 0) _grid.CurrentCell = _grid.Rows[index].Cells[0];

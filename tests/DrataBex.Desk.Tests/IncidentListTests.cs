@@ -36,6 +36,18 @@ public sealed class IncidentListTests
     });
 
     [Fact]
+    public void AnIncidentWithSeveralCallsShowsARowForEach() => Ui.Run(async () =>
+    {
+        var transport = new Transport((request, _) => Transport.Json(request.RequestUri!.Query.Contains("closed=false")
+            ? """{"items":[{"id":6,"externalIncidentId":"X6","incidentCaseNumbers":["F-6","E-6"],"updatedAtUtc":"2026-05-01T10:00:00Z"}]}""" : """{"items":[]}"""));
+        using var form = new MainForm(new AppSettings(), Fixture(transport));
+
+        await form.RefreshIncidentsAsync();
+
+        Assert.Equal(["F-6", "E-6"], form.Rows.Select(r => r.Cases));
+    });
+
+    [Fact]
     public void AFailedRefreshIsShownOnTheStatusLine() => Ui.Run(async () =>
     {
         var transport = new Transport((_, _) => Transport.Json("""{"message":"down"}""", System.Net.HttpStatusCode.BadGateway));
