@@ -132,14 +132,7 @@ internal sealed class DesktopLicenseService : IDisposable
         var payload = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            string? message = null;
-            try
-            {
-                using var document = JsonDocument.Parse(payload);
-                if (document.RootElement.TryGetProperty("message", out var value)) message = value.GetString();
-            }
-            catch (JsonException) { }
-            throw new InvalidOperationException(message ?? $"The license service refused the request ({(int)response.StatusCode}).");
+            throw new InvalidOperationException(DrataBexApiClient.ServiceMessage(payload) ?? $"The license service refused the request ({(int)response.StatusCode}).");
         }
 
         return string.IsNullOrWhiteSpace(payload)

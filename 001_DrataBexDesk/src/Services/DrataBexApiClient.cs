@@ -82,18 +82,25 @@ internal sealed class DrataBexApiClient : IDisposable
         var payload = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            string? message = null;
-            try
-            {
-                using var document = JsonDocument.Parse(payload);
-                if (document.RootElement.TryGetProperty("message", out var value)) message = value.GetString();
-            }
-            catch (JsonException) { }
-            throw new HttpRequestException(message ?? $"Administration request failed ({(int)response.StatusCode}).");
+            throw new HttpRequestException(ServiceMessage(payload) ?? $"Administration request failed ({(int)response.StatusCode}).");
         }
         return string.IsNullOrWhiteSpace(payload)
             ? default
             : JsonSerializer.Deserialize<T>(payload, JsonOptions);
+    }
+
+    /// <summary>
+    /// The "message" property of a JSON failure body; null when the body is not JSON or has none.
+    /// </summary>
+    internal static string? ServiceMessage(string payload)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(payload);
+            if (document.RootElement.TryGetProperty("message", out var value)) return value.GetString();
+        }
+        catch (JsonException) { }
+        return null;
     }
 
     public async Task<ApiIncidentDocument[]> GetDocumentsAsync(long id, CancellationToken ct = default)
