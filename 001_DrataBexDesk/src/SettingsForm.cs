@@ -3,8 +3,9 @@ using DrataBex.Desk.Services;
 namespace DrataBex.Desk;
 
 /// <summary>
-/// Desktop settings: the licence of this machine, the station display's page address, and Start
-/// with Windows. Save writes the settings file; the licence buttons act at once.
+/// Desktop settings: the licence of this machine (activate, refresh its status, deactivate), the
+/// station display's page address, and Start with Windows. Save writes the settings file; the
+/// licence buttons act at once.
 /// </summary>
 internal sealed class SettingsForm : Form
 {
@@ -35,14 +36,14 @@ internal sealed class SettingsForm : Form
 
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(22), ColumnCount = 2, RowCount = 8 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 250));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 310));
         foreach (var height in new[] { 34, 74, 56, 34, 74, 40, 50, 52 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
         layout.Controls.Add(DesktopTheme.Label("License", 13, true), 0, 0);
         layout.Controls.Add(DesktopTheme.Field("License key", _licenseKey), 0, 1);
-        var licenseButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(0, 26, 0, 0) };
-        Button activate = new() { Text = "Activate", Width = 110 }, deactivate = new() { Text = "Deactivate", Width = 120 };
-        DesktopTheme.Button(activate, true); DesktopTheme.Button(deactivate, false);
-        licenseButtons.Controls.AddRange([activate, deactivate]);
+        var licenseButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(0, 26, 0, 0) };
+        Button activate = new() { Text = "Activate", Width = 92 }, refresh = new() { Text = "Refresh", Width = 86 }, deactivate = new() { Text = "Deactivate", Width = 104 };
+        DesktopTheme.Button(activate, true); DesktopTheme.Button(refresh, false); DesktopTheme.Button(deactivate, false);
+        licenseButtons.Controls.AddRange([activate, refresh, deactivate]);
         layout.Controls.Add(licenseButtons, 1, 1);
         layout.Controls.Add(_licenseState, 0, 2); layout.SetColumnSpan(_licenseState, 2);
         layout.Controls.Add(DesktopTheme.Label("Station display", 13, true), 0, 3);
@@ -58,6 +59,7 @@ internal sealed class SettingsForm : Form
         AcceptButton = save; CancelButton = cancel;
 
         activate.Click += async (_, _) => await LicenseActionAsync(async () => await _license.ActivateAsync(_licenseKey.Text));
+        refresh.Click += async (_, _) => await LicenseActionAsync(() => _license.RefreshAsync());
         deactivate.Click += async (_, _) => await LicenseActionAsync(() => _license.DeactivateAsync());
         save.Click += (_, _) => Save();
         ShowLicenseState(null);

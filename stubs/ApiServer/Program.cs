@@ -295,11 +295,14 @@ admin.MapPost("/incidents/{id:long}/attendance-entry", (long id, AttendanceEntry
 }));
 admin.MapGet("/incidents/{id:long}/calls", (long id) => WithIncident(id, i => Results.Json(i.Calls.Select((c, index) =>
     new IncidentCallDto(c.CallId, i.Id, c.CaseNumber, index == 0, i.IsOpen ? "Open" : "Closed", i.ReportRevision, i.UpdatedAtUtc, i.ExportedRevision, i.ExportedAtUtc)))));
-admin.MapGet("/incidents/{id:long}/{kind:regex(^property(-report)?$)}", (long id) => WithIncident(id, i => Results.Json(new
+foreach (var route in new[] { "property", "property-report" })
 {
-    incidentId = i.Id, caseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), address = i.Address, locationName = i.LocationName,
-    municipality = i.Municipality, crossStreet = i.CrossStreet, latitude = i.Latitude, longitude = i.Longitude, hasPropertyReport = false
-})));
+    admin.MapGet($"/incidents/{{id:long}}/{route}", (long id) => WithIncident(id, i => Results.Json(new
+    {
+        incidentId = i.Id, caseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), address = i.Address, locationName = i.LocationName,
+        municipality = i.Municipality, crossStreet = i.CrossStreet, latitude = i.Latitude, longitude = i.Longitude, hasPropertyReport = false
+    })));
+}
 
 admin.MapGet("/incidents/{id:long}/export", (long id) => WithIncident(id, i =>
 {
