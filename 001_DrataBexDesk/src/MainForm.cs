@@ -92,9 +92,7 @@ internal sealed class MainForm : Form
             if (e.RowIndex >= 0 && e.RowIndex < _rows.Count && !_rows[e.RowIndex].IsOpen) e.CellStyle.ForeColor = DesktopTheme.Muted;
         };
 
-        var refresh = new ToolStripButton("Refresh");
-        refresh.Click += async (_, _) => await RefreshIncidentsAsync();
-        _toolbar.Items.Add(refresh);
+        AddAction("Refresh", RefreshIncidentsAsync);
         _toolbar.Items.Add(new ToolStripSeparator());
         AddAction("Import incident JSON", ImportIncidentAsync);
         AddAction("Members", () => WithSelectedRow(EditMembersAsync));
