@@ -203,6 +203,8 @@ admin.MapPut("/incidents/{id:long}/attendance", (long id, AttendanceSaveRequest 
 CloseReportDto CloseReport(IncidentRecord i) => new(i.Report, Members(), [.. i.Units.Select(u => u.UnitIdentifier)], i.ReportRevision, i.ReportUpdatedAtUtc,
     seed.Agency.Name, store.AssignedApparatus(i), i.ReportStatus) { CallId = i.Calls.Select(c => (long?)c.CallId).FirstOrDefault(), CaseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault() };
 
+CloseReportData Copy(CloseReportData report) => JsonSerializer.Deserialize<CloseReportData>(JsonSerializer.Serialize(report))!;
+
 void Record(IncidentRecord i, CloseReportData report, string actor, string reason)
 {
     var changes = CloseReportComparison.Changes(i.Report, report);
@@ -285,7 +287,7 @@ admin.MapPost("/incidents/{id:long}/attendance-entry", (long id, AttendanceEntry
     var member = seed.Members.First(m => m.Id == memberId);
     var person = new CloseReportPerson(member.Id, member.Isn, member.Name, body.Apparatus is null ? "Station" : "Equipment", body.Apparatus ?? "", Seat: body.Seat,
         FirstName: member.FirstName, LastName: member.LastName);
-    var report = JsonSerializer.Deserialize<CloseReportData>(JsonSerializer.Serialize(i.Report))!;
+    var report = Copy(i.Report);
     report.Personnel = [.. report.Personnel.Where(p => p.MemberId != member.Id), person];
     if (body.Apparatus is not null && !report.Apparatus.Any(a => string.Equals(a.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase)))
         report.Apparatus = [.. report.Apparatus, new CloseReportApparatus(body.Apparatus, store.AssignedApparatus(i).FirstOrDefault(u => string.Equals(u.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase))?.SeatCount ?? 0)];
@@ -351,7 +353,7 @@ admin.MapPut("/neris/incidents/{id:long}/requirements", (long id, NerisRequireme
     var codes = seed.NerisLookups.GetValueOrDefault("TypeIncidentValue", []).Select(l => l.Code).ToHashSet();
     if (body.IncidentTypes is not { Length: > 0 } || body.IncidentTypes.Any(t => !codes.Contains(t))) return Fail(400, "Choose known NERIS incident types.");
     i.NerisRequirement = JsonSerializer.SerializeToElement(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-    var report = JsonSerializer.Deserialize<CloseReportData>(JsonSerializer.Serialize(i.Report))!;
+    var report = Copy(i.Report);
     var neris = report.Neris is { ValueKind: JsonValueKind.Object } existing ? JsonNode.Parse(existing.GetRawText())!.AsObject() : [];
     neris["incidentTypes"] = new JsonArray([.. body.IncidentTypes.Select(t => JsonValue.Create(t))]);
     report.Neris = JsonSerializer.SerializeToElement(neris);
