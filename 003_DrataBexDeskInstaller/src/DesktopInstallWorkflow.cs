@@ -25,8 +25,10 @@ internal sealed class DesktopInstallWorkflow
     public async Task<DesktopInstallResult> ExecuteAsync(DesktopInstallPlan plan, IProgress<string> progress, CancellationToken cancellationToken)
     {
         var result = new DesktopInstallResult();
-        // Decided before the copy: a program already in place makes this an upgrade.
+        // Decided before the copy: a program already in place makes this an upgrade, and settings
+        // alone a reinstall; both keep the current user's shortcuts and autostart.
         var existingInstall = File.Exists(plan.ExistingExecutablePath);
+        var maintenance = existingInstall || File.Exists(plan.SettingsPath);
 
         if (plan.InstallPrerequisites)
         {
@@ -49,7 +51,7 @@ internal sealed class DesktopInstallWorkflow
         }
 
         var executable = plan.ExistingExecutablePath;
-        if (existingInstall)
+        if (maintenance)
         {
             progress.Report("Updating existing shortcuts and autostart...");
             Try(result, "Existing shortcuts and autostart now open the new install.", "Existing shortcuts could not be updated", () => ShortcutService.MigrateExistingRegistration(executable));

@@ -59,17 +59,20 @@ public sealed class InstallerTests : IDisposable
         Assert.Contains(result.Warnings, w => w.StartsWith("Desktop shortcut was not created"));
     }
 
-    [Fact]
-    public async Task AnUpgradeBacksUpAndReplacesTheFilesAndLeavesSettingsAlone()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnUpgradeOrReinstallBacksUpAndReplacesTheFilesAndKeepsSettingsAndAutostart(bool programFound)
     {
         var plan = Plan();
         Directory.CreateDirectory(plan.DesktopInstallDir);
-        File.WriteAllText(plan.ExistingExecutablePath, "old program");
+        if (programFound) File.WriteAllText(plan.ExistingExecutablePath, "old program");
         File.WriteAllText(Path.Combine(plan.DesktopInstallDir, "old.dll"), "old library");
         Directory.CreateDirectory(Path.GetDirectoryName(plan.SettingsPath)!);
         File.WriteAllText(plan.SettingsPath, """{"PollingSeconds":99,"DeviceId":"kept"}""");
+        using (var key = Registry.CurrentUser.CreateSubKey(RunKey)) key.SetValue("DrataBex.Desk", "\"C:\\Old\\DrataBex.Desk.exe\" --autostart");
+        // The maintenance view hides the autostart box, which stays unticked.
         plan.WriteSettings = false;
-        plan.EnableAutoStart = true;
 
         var result = await Run(plan);
 
@@ -80,6 +83,7 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal("""{"PollingSeconds":99,"DeviceId":"kept"}""", File.ReadAllText(plan.SettingsPath));
         Assert.Contains("Existing shortcuts and autostart now open the new install.", result.Messages);
         Assert.DoesNotContain(result.Messages, m => m.StartsWith("Start with Windows"));
+        Assert.Equal($"\"{plan.ExistingExecutablePath}\" --autostart", Registry.CurrentUser.OpenSubKey(RunKey)!.GetValue("DrataBex.Desk"));
     }
 
     [Fact]

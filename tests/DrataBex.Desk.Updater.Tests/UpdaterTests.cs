@@ -41,18 +41,22 @@ public sealed class UpdaterTests : IDisposable
         return BitConverter.ToString(sha.ComputeHash(stream));
     }
 
-    private UpdateCommand ApplyCommand(string package, string? hash = null) => UpdateCommand.Parse(
-        ["--process-id", "0", "--install-directory", _install, "--package-path", package,
+    private UpdateCommand ApplyCommand(string package, string? hash = null, int processId = 0) => UpdateCommand.Parse(
+        ["--process-id", processId.ToString(), "--install-directory", _install, "--package-path", package,
          "--expected-sha256", hash ?? Sha256(package), "--target-version", "2.0.0"]);
 
     private string Installed(string name) => File.ReadAllText(Path.Combine(_install, name));
 
     [Fact]
-    public void ApplyReplacesTheInstallationKeepsABackupAndRecordsTheUpdate()
+    public void ApplyWaitsForTheProgramToExitThenReplacesTheInstallationKeepsABackupAndRecordsTheUpdate()
     {
         string package = Package(("DrataBex.Desk.exe", "new build"), ("lib/new.dll", "new library"));
+        // The desk program, which is not the updater's child, exits a moment after it starts the updater.
+        using var shell = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c 'sleep 2 >/dev/null & echo $!'")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+        int desk = int.Parse(shell.StandardOutput.ReadLine());
 
-        DesktopUpdater.Execute(ApplyCommand(package));
+        DesktopUpdater.Execute(ApplyCommand(package, processId: desk));
 
         Assert.Equal("new build", Installed("DrataBex.Desk.exe"));
         Assert.Equal("new library", Installed("lib/new.dll"));

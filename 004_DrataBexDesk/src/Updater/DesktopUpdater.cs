@@ -311,9 +311,17 @@ internal static class DesktopUpdater
 		try
 		{
 			using Process process = Process.GetProcessById(processId);
-			if (!process.WaitForExit(60_000))
+			// HasExited is polled: under Mono, WaitForExit returns at once for a process that is
+			// not this one's child.
+			Stopwatch waited = Stopwatch.StartNew();
+			while (!process.HasExited)
 			{
-				throw new TimeoutException("DrataBex Desk did not exit within one minute.");
+				if (waited.ElapsedMilliseconds >= 60_000)
+				{
+					throw new TimeoutException("DrataBex Desk did not exit within one minute.");
+				}
+
+				Thread.Sleep(200);
 			}
 		}
 		catch (ArgumentException)
