@@ -25,7 +25,7 @@ internal sealed class CloseReportAttendanceDialog : Form
     private readonly TextBox _search = new() { Dock = DockStyle.Fill, PlaceholderText = "Search name or ISN" };
     private readonly ComboBox _location = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
     private readonly ComboBox _position = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
-    private readonly CheckBox _oic = new() { AccessibleName = "Officer in charge", Dock = DockStyle.Fill };
+    private readonly CheckBox _oic = new() { Text = "Officer in charge", AccessibleName = "Officer in charge", Dock = DockStyle.Fill };
 
     public CloseReportAttendanceDialog(DrataBexApiClient api, IEnumerable<MemberDto> members, AssignedApparatusDto[] units, IEnumerable<CloseReportPerson> people, IReadOnlyDictionary<string, string> notes)
     {
@@ -124,6 +124,7 @@ internal sealed class CloseReportAttendanceDialog : Form
         details.Controls.Add(DesktopTheme.Label("Assignment", 9, true), 0, 0); details.Controls.Add(DesktopTheme.Label("Position", 9, true), 1, 0);
         Button assignments = new() { Text = "Activities", Dock = DockStyle.Fill }; DesktopTheme.Button(assignments, false); assignments.Click += (_, _) => EditMemberActivities(); details.Controls.Add(assignments, 2, 1);
         details.Controls.Add(_location, 0, 1); details.Controls.Add(_position, 1, 1);
+        details.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); details.Controls.Add(_oic, 0, 2); details.SetColumnSpan(_oic, 2);
         Button note = new() { Text = "Note", Dock = DockStyle.Fill }; DesktopTheme.Button(note, false); note.Click += (_, _) => EditUnitNote(); details.Controls.Add(note, 3, 1);
         c.Controls.Add(details, 0, 2);
         // Shown only when at least one POV unit exists when the dialog is built.

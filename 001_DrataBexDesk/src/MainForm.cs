@@ -284,12 +284,22 @@ internal sealed class MainForm : Form
         {
             var incidents = await _api.GetAllIncidentsAsync();
             var selected = SelectedRow?.Key;
-            // An incident listed without a call but with several case numbers shows one row per call.
-            _rows = incidents.Select(IncidentGridRow.FromIncident)
-                .SelectMany(row => row.CallId is null && row.Incident.IncidentCaseNumbers.Length > 1
-                    ? row.Incident.IncidentCaseNumbers.Select(caseNumber => row.ForCall(null, caseNumber))
-                    : [row])
-                .ToList();
+            // An incident listed without a call but with several case numbers shows one row per call,
+            // read from the incident's calls.
+            var rows = new List<IncidentGridRow>();
+            foreach (var row in incidents.Select(IncidentGridRow.FromIncident))
+            {
+                if (row.CallId is not null || row.Incident.IncidentCaseNumbers.Length <= 1)
+                {
+                    rows.Add(row);
+                    continue;
+                }
+
+                var calls = (JsonElement)await _api.WorkspaceRequestAsync(row.Id, $"/workspace/incidents/{row.Id}/calls", "GET", null);
+                rows.AddRange(calls.Deserialize<IncidentCallDto[]>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!.Select(call => row.ForCall(call.CallId, call.CaseNumber)));
+            }
+
+            _rows = rows;
             _grid.DataSource = _rows;
             var index = _rows.FindIndex(row => row.Key == selected);
             if (index >= 0) _grid.CurrentCell = _grid.Rows[index].Cells[0];

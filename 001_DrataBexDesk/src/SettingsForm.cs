@@ -95,7 +95,9 @@ internal sealed class SettingsForm : Form
 
     private void Save()
     {
-        if (!ExternalWebForm.TryNormalizeUrl(_pageUrl.Text, out var url, out var error))
+        // A blank address means the station has no display.
+        var url = string.Empty;
+        if (!string.IsNullOrWhiteSpace(_pageUrl.Text) && !ExternalWebForm.TryNormalizeUrl(_pageUrl.Text, out url, out var error))
         {
             _error.Text = error;
             _pageUrl.Focus();

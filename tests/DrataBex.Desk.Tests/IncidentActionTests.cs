@@ -91,7 +91,8 @@ public sealed class IncidentActionTests
     [Fact]
     public void CallDetailsAreCheckedSignedByAMemberWhoSetsANewPinAndSaved() => Ui.Run(async () =>
     {
-        var (form, transport) = Window((request, body) => request.Method == HttpMethod.Get ? Transport.Json(CloseReport())
+        var (form, transport) = Window((request, body) => request.Method == HttpMethod.Get
+            ? Transport.Json(CloseReport("""{"memberId":1,"isn":"101","name":"Alex Carter","assignment":"Station","value":"","isOfficerInCharge":true}"""))
             : request.RequestUri!.AbsolutePath.EndsWith("/member-sign-in") && body.Contains("\"pin\":\"9999\"") ? Transport.Json("""{"message":"The ISN or PIN is not correct."}""", HttpStatusCode.Unauthorized)
             : request.RequestUri!.AbsolutePath.EndsWith("/member-sign-in") ? Transport.Json(body.Contains("\"newPin\":\"2468\"") ? """{"status":"Authenticated","proof":"P-1","isn":"102"}""" : """{"status":"PinChangeRequired","isn":"102"}""")
             : Transport.Json("{}"));
@@ -105,7 +106,12 @@ public sealed class IncidentActionTests
         }
 
         Ui.OnDialogs(
-            dialog => { Attend(dialog, 2, "E-31"); Ui.Click(dialog, "Done"); },
+            dialog =>
+            {
+                Attend(dialog, 2, "E-31");
+                Ui.All<CheckBox>(dialog).Single(c => c.Text == "Officer in charge").Checked = true;
+                Ui.Click(dialog, "Done");
+            },
             prompt => SignIn(prompt, "9999"),
             box => { messages.Add(box.Text); box.Close(); },
             dialog => Ui.Click(dialog, "Done"),
@@ -125,7 +131,8 @@ public sealed class IncidentActionTests
         Assert.Equal("Choose a new PIN of 4–12 digits, other than 1111.", pinError);
         var save = transport.Requests.Single(r => r.Method == HttpMethod.Put);
         Assert.Equal("/api/desktop-admin/incidents/7/close-report?&callId=70", save.Uri);
-        Assert.Contains("\"memberId\":2,\"isn\":\"102\",\"name\":\"Jordan Reyes\",\"assignment\":\"Equipment\",\"value\":\"E-31\",\"role\":\"Crew\"", save.Body);
+        Assert.Contains("\"memberId\":1,\"isn\":\"101\",\"name\":\"Alex Carter\",\"assignment\":\"Station\",\"value\":\"\",\"role\":null,\"isOfficerInCharge\":false", save.Body);
+        Assert.Contains("\"memberId\":2,\"isn\":\"102\",\"name\":\"Jordan Reyes\",\"assignment\":\"Equipment\",\"value\":\"E-31\",\"role\":\"Crew\",\"isOfficerInCharge\":true", save.Body);
         Assert.Contains("\"apparatus\":[{\"identifier\":\"E-31\",\"seatCount\":4,\"note\":\"Pump\",\"assignment\":null}]", save.Body);
         Assert.EndsWith("\"revision\":3,\"changeReason\":null,\"submittedByIsn\":\"102\",\"memberProof\":\"P-1\"}", save.Body);
         Assert.Equal(3, transport.Requests.Count(r => r.Uri.Contains("/member-sign-in")));

@@ -38,13 +38,17 @@ public sealed class IncidentListTests
     [Fact]
     public void AnIncidentWithSeveralCallsShowsARowForEach() => Ui.Run(async () =>
     {
-        var transport = new Transport((request, _) => Transport.Json(request.RequestUri!.Query.Contains("closed=false")
+        var transport = new Transport((request, _) => Transport.Json(request.RequestUri!.AbsolutePath.EndsWith("/calls")
+            ? """[{"callId":11,"incidentId":6,"caseNumber":"F-6"},{"callId":12,"incidentId":6,"caseNumber":"E-6"}]"""
+            : request.RequestUri!.Query.Contains("closed=false")
             ? """{"items":[{"id":6,"externalIncidentId":"X6","incidentCaseNumbers":["F-6","E-6"],"updatedAtUtc":"2026-05-01T10:00:00Z"}]}""" : """{"items":[]}"""));
         using var form = new MainForm(new AppSettings(), Fixture(transport));
 
         await form.RefreshIncidentsAsync();
 
+        Assert.Equal([(6L, (long?)11), (6, 12)], form.Rows.Select(r => r.Key));
         Assert.Equal(["F-6", "E-6"], form.Rows.Select(r => r.Cases));
+        Assert.EndsWith("2 open, 0 closed", form.StatusText);
     });
 
     [Fact]

@@ -75,7 +75,7 @@ public sealed class StationAndManagementTests : IDisposable
     }
 
     [Fact]
-    public void SettingsShowTheLicenceRefusalAndSaveOnlyAGoodPageAddress() => Ui.Run(() =>
+    public void SettingsShowTheLicenceRefusalAndSaveABlankOrGoodPageAddressWithStartWithWindows() => Ui.Run(() =>
     {
         var refusing = new Transport((_, _) => Transport.Json("""{"message":"This licence service stand-in does not issue or refresh licences."}""", HttpStatusCode.Forbidden));
         var activation = Path.Combine(_folder, "license.json");
@@ -96,9 +96,20 @@ public sealed class StationAndManagementTests : IDisposable
         Ui.Click(form, "Save");
         Assert.Contains(labels, l => l.Text == "Display page URL must be a valid HTTP or HTTPS address.");
         Assert.False(File.Exists(settings.FilePath));
-        boxes[1].Text = "display.example/board";
+        // A station without a display saves a blank address, and Start with Windows with it.
+        boxes[1].Text = " ";
+        Ui.All<CheckBox>(form).Single().Checked = true;
         Ui.Click(form, "Save");
-        Assert.Equal("https://display.example/board", AppSettings.Load(settings.FilePath).ExternalWebPageUrl);
+        Assert.Equal(("", true), (AppSettings.Load(settings.FilePath).ExternalWebPageUrl, new WindowsAutoStartService().IsEnabled()));
+
+        using var again = new SettingsForm(settings, license, new WindowsAutoStartService());
+        again.Show();
+        var startWithWindows = Ui.All<CheckBox>(again).Single();
+        Assert.True(startWithWindows.Checked);
+        startWithWindows.Checked = false;
+        Ui.All<TextBox>(again).ElementAt(1).Text = "display.example/board";
+        Ui.Click(again, "Save");
+        Assert.Equal(("https://display.example/board", false), (AppSettings.Load(settings.FilePath).ExternalWebPageUrl, new WindowsAutoStartService().IsEnabled()));
     });
 
     private static string ControlAnswer(string? updateRequestId) =>
