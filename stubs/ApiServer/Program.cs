@@ -40,16 +40,16 @@ app.Use(async (context, next) =>
     await next(context);
 });
 
-ApiIncidentListItem ListItem(IncidentRecord i, (long CallId, string CaseNumber)? call) => new()
+ApiIncidentListItem ListItem(IncidentRecord i, CallRecord call) => new()
 {
-    Id = i.Id, ExternalIncidentId = i.ExternalIncidentId, CallId = call?.CallId, CaseNumber = call?.CaseNumber,
-    IncidentCaseNumbers = call is { } c ? [c.CaseNumber] : [], Type = i.Type, Priority = i.Priority, Address = i.Address,
+    Id = i.Id, ExternalIncidentId = i.ExternalIncidentId, CallId = call.CallId, CaseNumber = call.CaseNumber,
+    IncidentCaseNumbers = call.CaseNumber is { } c ? [c] : [], Type = i.Type, Priority = i.Priority, Address = i.Address,
     Municipality = i.Municipality, CrossStreet = i.CrossStreet, LocationName = i.LocationName, Status = i.Status,
     DispatchedAtUtc = i.DispatchedAtUtc, ClosedAtUtc = i.ClosedAtUtc, UpdatedAtUtc = i.UpdatedAtUtc, AgencyCount = 1,
     AgencyPrefixes = [seed.Agency.Prefix], DepartmentName = seed.DepartmentName, PrimaryAgencyId = seed.Agency.Id,
-    HasExportableCaseNumber = call is not null, CloseReportRevision = i.ReportRevision, CloseReportExportedRevision = i.ExportedRevision,
-    CloseReportUpdatedAtUtc = i.ReportUpdatedAtUtc, CloseReportStatus = i.ReportStatus,
-    DispatchedUnits = [.. i.Units.Select(u => u.UnitIdentifier)], IsPrimaryCall = call is null || i.Calls[0].CallId == call.Value.CallId,
+    HasExportableCaseNumber = call.CallId is not null, CloseReportRevision = call.ReportRevision, CloseReportExportedRevision = call.ExportedRevision,
+    CloseReportUpdatedAtUtc = call.ReportUpdatedAtUtc, CloseReportStatus = call.ReportStatus,
+    DispatchedUnits = [.. i.Units.Select(u => u.UnitIdentifier)], IsPrimaryCall = call == i.Call(null),
     AgencyIds = [seed.Agency.Id]
 };
 
@@ -73,7 +73,7 @@ app.MapGet("/api/incidents", (int? take, int? skip, bool? closed) =>
     {
         var items = store.Incidents.Values.Where(i => i.IsOpen != (closed ?? false))
             .OrderByDescending(i => i.UpdatedAtUtc)
-            .SelectMany(i => i.Calls.Count == 0 ? [ListItem(i, null)] : i.Calls.Select(c => ListItem(i, c)))
+            .SelectMany(i => i.Calls.Count == 0 ? [ListItem(i, i.Call(null)!)] : i.Calls.Select(c => ListItem(i, c)))
             .ToList();
         var page = items.Skip(skip ?? 0).Take(take ?? 100).ToList();
         return Results.Json(new IncidentListEnvelope<ApiIncidentListItem> { AgencyId = seed.Agency.Id, Count = items.Count, Items = page });
@@ -84,6 +84,9 @@ IResult WithIncident(long id, Func<IncidentRecord, IResult> answer)
 {
     lock (store.Gate) return store.Incidents.TryGetValue(id, out var incident) ? answer(incident) : Missing();
 }
+
+IResult WithCall(long id, long? callId, Func<IncidentRecord, CallRecord, IResult> answer) =>
+    WithIncident(id, i => i.Call(callId) is { } call ? answer(i, call) : Fail(404, "The call was not found."));
 
 app.MapGet("/api/incidents/{id:long}", (long id) => WithIncident(id, i => Results.Json(new ApiIncidentDetail
 {
@@ -105,7 +108,7 @@ app.MapGet("/api/incidents/{id:long}/timeline", (long id) => WithIncident(id, i 
     Id = u.Id, UnitIdentifier = u.UnitIdentifier, AgencyId = seed.Agency.Id, DispatchedAtUtc = u.DispatchedAtUtc, EnrouteAtUtc = u.EnrouteAtUtc,
     ArrivedAtUtc = u.ArrivedAtUtc, ClearedAtUtc = u.ClearedAtUtc
 }))));
-app.MapGet("/api/incidents/{id:long}/notes", (long id) => WithIncident(id, i => Results.Json(Array.Empty<ApiIncidentNote>())));
+app.MapGet("/api/incidents/{id:long}/notes", (long id) => WithIncident(id, i => Results.Json(i.Notes)));
 app.MapGet("/api/incidents/{id:long}/documents", (long id) => WithIncident(id, i => Results.Json(i.Documents.Select(d => new ApiIncidentDocument
 {
     Id = d.Id, AgencyId = seed.Agency.Id, FileName = d.FileName, ContentType = d.ContentType, FileSizeBytes = d.Content.Length, CreatedBy = d.CreatedBy, CreatedAtUtc = d.CreatedAtUtc
@@ -156,27 +159,34 @@ IEnumerable<string> ReportLines(IncidentRecord i) =>
     $"Units: {string.Join(", ", i.Units.Select(u => u.UnitIdentifier))}", .. i.Comments.Select(c => $"Comment: {c.Message}"),
 ];
 
-(byte[] Pdf, string FileName, bool CacheHit) IncidentReport(IncidentRecord i, HttpRequest request)
+// The lines of a report with the comments left out unless includeComments=true, and the time zone asked for.
+IEnumerable<string> AsAsked(IEnumerable<string> lines, HttpRequest request) =>
+    [.. lines.Where(l => request.Query["includeComments"] == "true" || !l.StartsWith("Comment:", StringComparison.Ordinal)), $"Times in: {request.Query["timeZoneId"]}"];
+
+(byte[] Pdf, string FileName, bool CacheHit, string Key) IncidentReport(IncidentRecord i, HttpRequest request)
 {
-    var zone = request.Query["timeZoneId"].ToString();
-    var key = $"{request.Query["departmentCode"]}|{zone}|{request.Query["includeComments"]}|{request.Query["callId"]}|{i.UpdatedAtUtc:O}";
+    var key = $"{request.Query["departmentCode"]}|{request.Query["timeZoneId"]}|{request.Query["includeComments"]}|{request.Query["callId"]}|{i.UpdatedAtUtc:O}";
     var hit = !string.Equals(request.Query["refresh"], "true", StringComparison.OrdinalIgnoreCase) && !i.ReportsMade.Add(key);
-    var lines = ReportLines(i).Where(l => request.Query["includeComments"] == "true" || !l.StartsWith("Comment:", StringComparison.Ordinal));
-    var name = i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? i.ExternalIncidentId;
-    return (Pdf.TextPage($"Incident Report {name}", [.. lines, $"Times in: {zone}"]), $"Incident Report {name}.pdf", hit);
+    var name = (long.TryParse(request.Query["callId"], out var callId) ? i.Call(callId) : i.Call(null))?.CaseNumber ?? i.ExternalIncidentId;
+    return (Pdf.TextPage($"Incident Report {name}", AsAsked(ReportLines(i), request)), $"Incident Report {name}.pdf", hit, key);
 }
 
 app.MapGet("/api/desktop/incidents/{id:long}/report.pdf", (long id, HttpContext context) => WithIncident(id, i =>
 {
-    var (pdf, fileName, hit) = IncidentReport(i, context.Request);
+    var (pdf, fileName, hit, _) = IncidentReport(i, context.Request);
     context.Response.Headers["X-ELVARIA-Report-Cache"] = hit ? "hit" : "miss";
     return Results.File(pdf, "application/pdf", fileName);
 }));
 app.MapGet("/api/reports/calls/{id:long}/pdf-document", (long id, HttpContext context) => WithIncident(id, i =>
 {
-    var (pdf, fileName, hit) = IncidentReport(i, context.Request);
-    var document = new DocumentRecord(store.NextDocumentId(), fileName, "application/pdf", pdf, "report", DateTime.UtcNow);
-    i.Documents.Add(document);
+    // A cache hit answers the document stored for the same report of this incident and call.
+    var (pdf, fileName, hit, key) = IncidentReport(i, context.Request);
+    if (!hit || !i.ReportDocuments.TryGetValue(key, out var document))
+    {
+        i.Documents.Add(document = new DocumentRecord(store.NextDocumentId(), fileName, "application/pdf", pdf, "report", DateTime.UtcNow));
+        i.ReportDocuments[key] = document;
+    }
+
     return Results.Json(new ApiReportDocumentLink { IncidentId = i.Id, DocumentId = document.Id, Path = $"/api/incidents/{i.Id}/documents/{document.Id}", FileName = fileName, CacheHit = hit });
 }));
 
@@ -200,25 +210,25 @@ admin.MapPut("/incidents/{id:long}/attendance", (long id, AttendanceSaveRequest 
     return Results.Json(new AttendanceDto(Members(), i.AssignedIds, i.AttendanceRevision));
 }));
 
-CloseReportDto CloseReport(IncidentRecord i) => new(i.Report, Members(), [.. i.Units.Select(u => u.UnitIdentifier)], i.ReportRevision, i.ReportUpdatedAtUtc,
-    seed.Agency.Name, store.AssignedApparatus(i), i.ReportStatus) { CallId = i.Calls.Select(c => (long?)c.CallId).FirstOrDefault(), CaseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault() };
+CloseReportDto CloseReport(IncidentRecord i, CallRecord c) => new(c.Report, Members(), [.. i.Units.Select(u => u.UnitIdentifier)], c.ReportRevision, c.ReportUpdatedAtUtc,
+    seed.Agency.Name, store.AssignedApparatus(i, c.Report), c.ReportStatus) { CallId = c.CallId, CaseNumber = c.CaseNumber };
 
 CloseReportData Copy(CloseReportData report) => JsonSerializer.Deserialize<CloseReportData>(JsonSerializer.Serialize(report))!;
 
-void Record(IncidentRecord i, CloseReportData report, string actor, string reason)
+void Record(CallRecord c, CloseReportData report, string actor, string reason)
 {
-    var changes = CloseReportComparison.Changes(i.Report, report);
-    i.ReportRevision++;
-    i.History.Add(new CloseReportRevisionDto(i.ReportRevision, DateTime.UtcNow, actor, reason, i.History.Count == 0, report, changes));
-    i.Report = report;
-    i.ReportUpdatedAtUtc = DateTime.UtcNow;
-    if (i.ReportStatus == "None") i.ReportStatus = "Draft";
+    var changes = CloseReportComparison.Changes(c.Report, report);
+    c.ReportRevision++;
+    c.History.Add(new CloseReportRevisionDto(c.ReportRevision, DateTime.UtcNow, actor, reason, c.History.Count == 0, report, changes));
+    c.Report = report;
+    c.ReportUpdatedAtUtc = DateTime.UtcNow;
+    if (c.ReportStatus == "None") c.ReportStatus = "Draft";
 }
 
-admin.MapGet("/incidents/{id:long}/close-report", (long id) => WithIncident(id, i => Results.Json(CloseReport(i))));
-admin.MapPut("/incidents/{id:long}/close-report", (long id, CloseReportSaveRequest body) => WithIncident(id, i =>
+admin.MapGet("/incidents/{id:long}/close-report", (long id, long? callId) => WithCall(id, callId, (i, c) => Results.Json(CloseReport(i, c))));
+admin.MapPut("/incidents/{id:long}/close-report", (long id, long? callId, CloseReportSaveRequest body) => WithCall(id, callId, (i, c) =>
 {
-    if (body.Revision != i.ReportRevision) return Fail(409, "The close report was changed elsewhere. Reopen it and try again.");
+    if (body.Revision != c.ReportRevision) return Fail(409, "The close report was changed elsewhere. Reopen it and try again.");
     if (ApparatusAttendance.Validate(body.Report, store.AssignedApparatus(i, body.Report)) is { } problem) return Fail(400, problem);
     string actor = body.SubmittedByIsn ?? "desk";
     if (body.MemberProof is not null)
@@ -227,28 +237,28 @@ admin.MapPut("/incidents/{id:long}/close-report", (long id, CloseReportSaveReque
         actor = seed.Members.First(m => m.Id == memberId).Name;
     }
 
-    Record(i, body.Report, actor, string.IsNullOrWhiteSpace(body.ChangeReason) ? "Saved from the desk" : body.ChangeReason);
-    return Results.Json(CloseReport(i));
+    Record(c, body.Report, actor, string.IsNullOrWhiteSpace(body.ChangeReason) ? "Saved from the desk" : body.ChangeReason);
+    return Results.Json(CloseReport(i, c));
 }));
-admin.MapGet("/incidents/{id:long}/close-report/history", (long id, long? beforeRevision) => WithIncident(id, i =>
+admin.MapGet("/incidents/{id:long}/close-report/history", (long id, long? callId, long? beforeRevision) => WithCall(id, callId, (i, c) =>
 {
-    var items = i.History.Where(h => beforeRevision is null || h.Revision < beforeRevision).OrderByDescending(h => h.Revision).ToArray();
+    var items = c.History.Where(h => beforeRevision is null || h.Revision < beforeRevision).OrderByDescending(h => h.Revision).ToArray();
     var page = items.Take(10).ToArray();
     return Results.Json(new CloseReportHistoryDto(page, items.Length > page.Length ? page[^1].Revision : null)
-        { CallId = i.Calls.Select(c => (long?)c.CallId).FirstOrDefault(), CaseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? "" });
+        { CallId = c.CallId, CaseNumber = c.CaseNumber ?? "" });
 }));
-admin.MapGet("/incidents/{id:long}/close-report.pdf", (long id, bool? inline) => WithIncident(id, i =>
+admin.MapGet("/incidents/{id:long}/close-report.pdf", (long id, long? callId, bool? inline, HttpRequest request) => WithCall(id, callId, (i, c) =>
 {
-    var lines = ReportLines(i).Concat([$"Close report status: {i.ReportStatus}, revision {i.ReportRevision}", $"Narrative: {i.Report.Narrative}", $"Officer in charge: {i.Report.OfficerInCharge}"])
-        .Concat(i.Report.Personnel.Select(p => $"Attended: {p.Isn} {p.Name} · {p.Assignment} {p.Value} {ApparatusAttendance.Position(p)}"))
-        .Concat(i.Report.Apparatus.Select(a => $"Unit: {a.Identifier} {a.Assignment} {a.Note}"));
-    var name = $"Close Report {i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? i.ExternalIncidentId}.pdf";
+    var lines = AsAsked(ReportLines(i).Concat([$"Close report status: {c.ReportStatus}, revision {c.ReportRevision}", $"Narrative: {c.Report.Narrative}", $"Officer in charge: {c.Report.OfficerInCharge}"])
+        .Concat(c.Report.Personnel.Select(p => $"Attended: {p.Isn} {p.Name} · {p.Assignment} {p.Value} {ApparatusAttendance.Position(p)}"))
+        .Concat(c.Report.Apparatus.Select(a => $"Unit: {a.Identifier} {a.Assignment} {a.Note}")), request);
+    var name = $"Close Report {c.CaseNumber ?? i.ExternalIncidentId}.pdf";
     return inline == true ? Results.File(Pdf.TextPage(name[..^4], lines), "application/pdf") : Results.File(Pdf.TextPage(name[..^4], lines), "application/pdf", name);
 }));
-admin.MapPost("/incidents/{id:long}/close-report/{action:regex(^(approve|reopen)$)}", (long id, string action) => WithIncident(id, i =>
+admin.MapPost("/incidents/{id:long}/close-report/{action:regex(^(approve|reopen)$)}", (long id, long? callId, string action) => WithCall(id, callId, (i, c) =>
 {
-    i.ReportStatus = action == "approve" ? "Approved" : "Draft";
-    return Results.Json(new { status = i.ReportStatus, revision = i.ReportRevision });
+    c.ReportStatus = action == "approve" ? "Approved" : "Draft";
+    return Results.Json(new { status = c.ReportStatus, revision = c.ReportRevision });
 }));
 admin.MapGet("/incidents/{id:long}/close-report/geocode", (long id) => WithIncident(id, i => Results.Json(new { address = i.Address, latitude = i.Latitude, longitude = i.Longitude })));
 admin.MapPost("/incidents/{id:long}/close-report/geocode", (long id, JsonElement body) => WithIncident(id, i =>
@@ -280,23 +290,23 @@ admin.MapPost("/incidents/{id:long}/member-sign-in", (long id, MemberSignInReque
     store.ProofMembers[proof] = member.Id;
     return Results.Json(new MemberSignInResult("Authenticated", proof, member.Id, member.Isn, member.Name));
 }));
-admin.MapPost("/incidents/{id:long}/attendance-entry", (long id, AttendanceEntryRequest body) => WithIncident(id, i =>
+admin.MapPost("/incidents/{id:long}/attendance-entry", (long id, long? callId, AttendanceEntryRequest body) => WithCall(id, callId, (i, c) =>
 {
     if (!store.ProofMembers.TryGetValue(body.Proof, out var memberId)) return Fail(403, "The member sign-in is not valid. Sign in again.");
-    if (body.Revision != i.ReportRevision) return Fail(409, "The close report was changed elsewhere. Reopen it and try again.");
+    if (body.Revision != c.ReportRevision) return Fail(409, "The close report was changed elsewhere. Reopen it and try again.");
     var member = seed.Members.First(m => m.Id == memberId);
     var person = new CloseReportPerson(member.Id, member.Isn, member.Name, body.Apparatus is null ? "Station" : "Equipment", body.Apparatus ?? "", Seat: body.Seat,
         FirstName: member.FirstName, LastName: member.LastName);
-    var report = Copy(i.Report);
+    var report = Copy(c.Report);
     report.Personnel = [.. report.Personnel.Where(p => p.MemberId != member.Id), person];
     if (body.Apparatus is not null && !report.Apparatus.Any(a => string.Equals(a.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase)))
-        report.Apparatus = [.. report.Apparatus, new CloseReportApparatus(body.Apparatus, store.AssignedApparatus(i).FirstOrDefault(u => string.Equals(u.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase))?.SeatCount ?? 0)];
+        report.Apparatus = [.. report.Apparatus, new CloseReportApparatus(body.Apparatus, store.AssignedApparatus(i, c.Report).FirstOrDefault(u => string.Equals(u.Identifier, body.Apparatus, StringComparison.OrdinalIgnoreCase))?.SeatCount ?? 0)];
     if (ApparatusAttendance.Validate(report, store.AssignedApparatus(i, report)) is { } problem) return Fail(400, problem);
-    Record(i, report, member.Name, "Attendance entry");
-    return Results.Json(CloseReport(i));
+    Record(c, report, member.Name, "Attendance entry");
+    return Results.Json(CloseReport(i, c));
 }));
 admin.MapGet("/incidents/{id:long}/calls", (long id) => WithIncident(id, i => Results.Json(i.Calls.Select((c, index) =>
-    new IncidentCallDto(c.CallId, i.Id, c.CaseNumber, index == 0, i.IsOpen ? "Open" : "Closed", i.ReportRevision, i.UpdatedAtUtc, i.ExportedRevision, i.ExportedAtUtc)))));
+    new IncidentCallDto(c.CallId!.Value, i.Id, c.CaseNumber!, index == 0, i.IsOpen ? "Open" : "Closed", c.ReportRevision, i.UpdatedAtUtc, c.ExportedRevision, c.ExportedAtUtc)))));
 foreach (var route in new[] { "property", "property-report" })
 {
     admin.MapGet($"/incidents/{{id:long}}/{route}", (long id) => WithIncident(id, i => Results.Json(new
@@ -306,14 +316,14 @@ foreach (var route in new[] { "property", "property-report" })
     })));
 }
 
-admin.MapGet("/incidents/{id:long}/export", (long id) => WithIncident(id, i =>
+admin.MapGet("/incidents/{id:long}/export", (long id, long? callId) => WithCall(id, callId, (i, call) =>
 {
     var members = Members();
     var export = new IncidentExportData("1.0", DateTime.UtcNow, seed.Agency.Id,
         new IncidentExportIncident(i.Id, i.ExternalIncidentId, null, seed.Agency.Id, i.Type, i.Priority, i.Address, i.LocationName, i.Latitude, i.Longitude, null,
             i.Latitude is null ? null : $"{i.Latitude},{i.Longitude}", i.Status, i.Municipality, null, null, null, i.DispatchedAtUtc, i.ClosedAtUtc, null, null, i.CreatedAtUtc, i.UpdatedAtUtc),
         [new IncidentExportAgency(1, i.Id, seed.Agency.Id, i.ExternalIncidentId, null, i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), true, i.DispatchedAtUtc, i.ClosedAtUtc, i.CreatedAtUtc, i.UpdatedAtUtc)],
-        [.. i.Calls.Select((c, index) => new IncidentExportCaseNumber(c.CallId, i.Id, c.CaseNumber, seed.Agency.Prefix, "ingest", index == 0, i.CreatedAtUtc))],
+        [.. i.Calls.Select((c, index) => new IncidentExportCaseNumber(c.CallId!.Value, i.Id, c.CaseNumber, seed.Agency.Prefix, "ingest", index == 0, i.CreatedAtUtc))],
         [.. i.Callers.Select((c, index) => new IncidentExportCaller(index + 1, i.Id, c.Name, c.PhoneNumber, c.Address, c.City, c.FirstCall, c.CreatedAtUtc, c.CreatedAtUtc))],
         [.. i.Comments.Select(c => new IncidentExportComment(c.Id, i.Id, c.Message, c.OccurredAtUtc, c.CreatedBy, c.CreatedAgency))],
         [.. i.Units.Select(u => new IncidentExportUnit(u.Id, i.Id, seed.Agency.Id, null, u.UnitIdentifier, u.Station, u.UnitType, null, u.CurrentStatus, u.CurrentStatus, null, i.CreatedAtUtc, i.UpdatedAtUtc))],
@@ -321,18 +331,18 @@ admin.MapGet("/incidents/{id:long}/export", (long id) => WithIncident(id, i =>
         [], [], [.. i.Documents.Select(d => new IncidentExportDocument(d.Id, i.Id, seed.Agency.Id, d.FileName, d.ContentType, d.Content.Length, d.Content, d.CreatedBy, d.CreatedAtUtc))],
         [], [], i.Source, null,
         new IncidentExportAttendance(i.AttendanceRevision, i.AssignedIds, [.. members.Where(m => i.AssignedIds.Contains(m.Id))]),
-        new IncidentExportCloseOut(i.ReportRevision, i.ReportUpdatedAtUtc ?? i.CreatedAtUtc, i.Report, [.. i.History]))
+        new IncidentExportCloseOut(call.ReportRevision, call.ReportUpdatedAtUtc ?? i.CreatedAtUtc, call.Report, [.. call.History]))
     {
-        CallId = i.Calls.Select(c => (long?)c.CallId).FirstOrDefault(), CaseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault(),
-        IncidentTypes = CloseReportNeris.Codes(i.Report, "incidentTypes"), ActionsTactics = CloseReportNeris.Codes(i.Report, "actionsTactics"), NoAction = CloseReportNeris.NoAction(i.Report)
+        CallId = call.CallId, CaseNumber = call.CaseNumber,
+        IncidentTypes = CloseReportNeris.Codes(call.Report, "incidentTypes"), ActionsTactics = CloseReportNeris.Codes(call.Report, "actionsTactics"), NoAction = CloseReportNeris.NoAction(call.Report)
     };
     return Results.Json(export);
 }));
-admin.MapPost("/incidents/{id:long}/export/receipt", (long id, IncidentExportReceipt body) => WithIncident(id, i =>
+admin.MapPost("/incidents/{id:long}/export/receipt", (long id, long? callId, IncidentExportReceipt body) => WithCall(id, callId, (i, c) =>
 {
-    if (body.Revision > i.ReportRevision) return Fail(400, "That revision has not been exported.");
-    (i.ExportedRevision, i.ExportedAtUtc) = (body.Revision, DateTime.UtcNow);
-    return Results.Json(new { exportedRevision = i.ExportedRevision, exportedAtUtc = i.ExportedAtUtc });
+    if (body.Revision > c.ReportRevision) return Fail(400, "That revision has not been exported.");
+    (c.ExportedRevision, c.ExportedAtUtc) = (body.Revision, DateTime.UtcNow);
+    return Results.Json(new { exportedRevision = c.ExportedRevision, exportedAtUtc = c.ExportedAtUtc });
 }));
 
 admin.MapGet("/neris/incidents/{id:long}/preparation", (long id) => WithIncident(id, i =>
@@ -353,11 +363,12 @@ admin.MapPut("/neris/incidents/{id:long}/requirements", (long id, NerisRequireme
     var codes = seed.NerisLookups.GetValueOrDefault("TypeIncidentValue", []).Select(l => l.Code).ToHashSet();
     if (body.IncidentTypes is not { Length: > 0 } || body.IncidentTypes.Any(t => !codes.Contains(t))) return Fail(400, "Choose known NERIS incident types.");
     i.NerisRequirement = JsonSerializer.SerializeToElement(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
-    var report = Copy(i.Report);
+    var first = i.Call(null)!;
+    var report = Copy(first.Report);
     var neris = report.Neris is { ValueKind: JsonValueKind.Object } existing ? JsonNode.Parse(existing.GetRawText())!.AsObject() : [];
     neris["incidentTypes"] = new JsonArray([.. body.IncidentTypes.Select(t => JsonValue.Create(t))]);
     report.Neris = JsonSerializer.SerializeToElement(neris);
-    Record(i, report, "desk", "NERIS minimum data");
+    Record(first, report, "desk", "NERIS minimum data");
     return Results.Json(body);
 }));
 admin.MapGet("/neris/lookups/{name:regex(^(TypeIncidentValue|TypeActionTacticValue|TypeNoactionValue)$)}", (string name) =>
@@ -392,7 +403,7 @@ admin.MapGet("/chief-report", (int year, string timeZoneId) =>
         var totals = Months(calls.Select(c => c.Local));
         var equipment = calls.SelectMany(c => c.Incident.Units.Select(u => (u.UnitIdentifier, c.Local))).GroupBy(x => x.UnitIdentifier, StringComparer.OrdinalIgnoreCase)
             .OrderBy(g => g.Key).Select(g => { var m = Months(g.Select(x => x.Local)); return new ChiefReportEquipment(g.Key, m, m.Sum()); }).ToArray();
-        var responders = calls.SelectMany(c => c.Incident.Report.Personnel.Select(p => p.MemberId).Union(c.Incident.AssignedIds)).GroupBy(id => id)
+        var responders = calls.SelectMany(c => c.Incident.Calls.SelectMany(k => k.Report.Personnel).Select(p => p.MemberId).Union(c.Incident.AssignedIds)).GroupBy(id => id)
             .Select(g => (Member: seed.Members.FirstOrDefault(m => m.Id == g.Key), Count: g.Count())).Where(x => x.Member is not null)
             .Select(x => new ChiefReportResponder(x.Member!.Id, x.Member.Isn, x.Member.Name, x.Count)).OrderByDescending(r => r.TotalCalls).ThenBy(r => r.Name).ToArray();
         return Results.Json(new ChiefReportDto(year, seed.DepartmentName, timeZoneId, rows, totals, totals.Sum(), equipment, responders));

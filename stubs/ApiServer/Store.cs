@@ -60,8 +60,26 @@ public sealed class UnitRecord
 
 public sealed record DocumentRecord(long Id, string FileName, string ContentType, byte[] Content, string CreatedBy, DateTime CreatedAtUtc);
 
+/// <summary>One call of an incident (a case number) with its own close report and export receipt.</summary>
+public sealed class CallRecord
+{
+    public long? CallId { get; init; }
+    public string? CaseNumber { get; init; }
+    public CloseReportData Report { get; set; } = new();
+    public long ReportRevision { get; set; } = 1;
+    public string ReportStatus { get; set; } = "None";
+    public DateTime? ReportUpdatedAtUtc { get; set; }
+    public List<CloseReportRevisionDto> History { get; } = [];
+    public long ExportedRevision { get; set; }
+    public DateTime? ExportedAtUtc { get; set; }
+}
+
 public sealed class IncidentRecord
 {
+    /// <summary>The close-out of an incident that has no call.</summary>
+    private readonly CallRecord _withoutCall = new();
+
+
     public long Id { get; set; }
     public string ExternalIncidentId { get; set; } = "";
     public string? Type { get; set; }
@@ -75,9 +93,10 @@ public sealed class IncidentRecord
     public DateTime? ClosedAtUtc { get; set; }
     public double? Latitude { get; set; }
     public double? Longitude { get; set; }
-    public List<(long CallId, string CaseNumber)> Calls { get; } = [];
+    public List<CallRecord> Calls { get; } = [];
     public List<UnitRecord> Units { get; set; } = [];
     public List<ApiIncidentComment> Comments { get; set; } = [];
+    public List<ApiIncidentNote> Notes { get; } = [];
     public List<ApiIncidentCaller> Callers { get; set; } = [];
     public JsonElement Source { get; set; }
     public DateTime CreatedAtUtc { get; set; }
@@ -85,23 +104,24 @@ public sealed class IncidentRecord
 
     public long[] AssignedIds { get; set; } = [];
     public long AttendanceRevision { get; set; } = 1;
-    public CloseReportData Report { get; set; } = new();
-    public long ReportRevision { get; set; } = 1;
-    public string ReportStatus { get; set; } = "None";
-    public DateTime? ReportUpdatedAtUtc { get; set; }
-    public List<CloseReportRevisionDto> History { get; } = [];
-    public long ExportedRevision { get; set; }
-    public DateTime? ExportedAtUtc { get; set; }
     public JsonElement? NerisRequirement { get; set; }
     public List<DocumentRecord> Documents { get; } = [];
     public HashSet<string> ReportsMade { get; } = [];
+    /// <summary>The stored incident report document of each report made (see ReportsMade).</summary>
+    public Dictionary<string, DocumentRecord> ReportDocuments { get; } = [];
 
     public bool IsOpen => ClosedAtUtc is null && !string.Equals(Status?.Trim(), "Closed", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The call asked for; without a call id the first call, or the incident's own close-out when
+    /// it has no call. Null for a call id that is not this incident's.
+    /// </summary>
+    public CallRecord? Call(long? callId) => callId is null ? Calls.FirstOrDefault() ?? _withoutCall : Calls.FirstOrDefault(c => c.CallId == callId);
 }
 
 public sealed class Store
 {
-    private long _nextIncidentId = 1, _nextCallId = 1, _nextUnitId = 1, _nextCommentId = 1, _nextDocumentId = 1;
+    private long _nextIncidentId = 1, _nextCallId = 1, _nextUnitId = 1, _nextCommentId = 1, _nextNoteId = 1, _nextDocumentId = 1;
 
     public Store(Seed seed) => Seed = seed;
 
@@ -149,7 +169,7 @@ public sealed class Store
         incident.Longitude = Number(body, "longitude") ?? incident.Longitude;
         foreach (var caseNumber in Items(body, "caseNumbers").Select(c => c.GetString()).OfType<string>().Where(c => c.Trim().Length > 0))
         {
-            if (!incident.Calls.Any(c => c.CaseNumber == caseNumber.Trim())) incident.Calls.Add((_nextCallId++, caseNumber.Trim()));
+            if (!incident.Calls.Any(c => c.CaseNumber == caseNumber.Trim())) incident.Calls.Add(new CallRecord { CallId = _nextCallId++, CaseNumber = caseNumber.Trim() });
         }
 
         foreach (var unit in Items(body, "units"))
@@ -180,6 +200,17 @@ public sealed class Store
             });
         }
 
+        foreach (var note in Items(body, "notes"))
+        {
+            var text = note.ValueKind == JsonValueKind.String ? note.GetString() : Text(note, "note");
+            if (string.IsNullOrWhiteSpace(text) || incident.Notes.Any(n => n.Note == text)) continue;
+            incident.Notes.Add(new ApiIncidentNote
+            {
+                Id = _nextNoteId++, AgencyId = Seed.Agency.Id, Note = text, CreatedBy = note.ValueKind == JsonValueKind.Object ? Text(note, "createdBy") : null,
+                CreatedAtUtc = (note.ValueKind == JsonValueKind.Object ? Time(note, "createdAtUtc") : null) ?? now, UpdatedAtUtc = now
+            });
+        }
+
         if (body.TryGetProperty("callers", out var callers) && callers.ValueKind == JsonValueKind.Array)
         {
             incident.Callers = [.. callers.EnumerateArray().Where(c => c.ValueKind == JsonValueKind.Object).Select(c => new ApiIncidentCaller
@@ -199,9 +230,8 @@ public sealed class Store
     /// time, plus the agency's personal vehicles and the numbered POV slots ("POV #2") that the
     /// report names.
     /// </summary>
-    public AssignedApparatusDto[] AssignedApparatus(IncidentRecord incident, CloseReportData? report = null)
+    public AssignedApparatusDto[] AssignedApparatus(IncidentRecord incident, CloseReportData report)
     {
-        report ??= incident.Report;
         var povs = Seed.Apparatus.Where(a => a.IsPov).Select(a => a with { Enroute = true }).ToArray();
         var slots = report.Apparatus.Select(a => a.Identifier).Concat(report.Personnel.Where(p => p.Assignment == "Equipment").Select(p => p.Value))
             .Select(id => (Id: id, Pov: povs.FirstOrDefault(p => string.Equals(OfficerAttendance.PovBase(id), p.Identifier, StringComparison.OrdinalIgnoreCase))))
