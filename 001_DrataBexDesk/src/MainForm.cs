@@ -296,7 +296,7 @@ internal sealed class MainForm : Form
                 }
 
                 var calls = (JsonElement)await _api.WorkspaceRequestAsync(row.Id, $"/workspace/incidents/{row.Id}/calls", "GET", null);
-                rows.AddRange(calls.Deserialize<IncidentCallDto[]>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!.Select(call => row.ForCall(call.CallId, call.CaseNumber)));
+                rows.AddRange(calls.Deserialize<IncidentCallDto[]>(DrataBexApiClient.JsonOptions)!.Select(call => row.ForCall(call.CallId, call.CaseNumber)));
             }
 
             _rows = rows;

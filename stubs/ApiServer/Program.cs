@@ -16,6 +16,7 @@ var store = Store.Load(app.Configuration["seed"] ?? Path.Combine(AppContext.Base
 var releases = app.Configuration["releases"] ?? Path.Combine(Path.GetTempPath(), "DrataBex.ApiServer", "releases");
 var outbox = app.Configuration["outbox"] ?? Path.Combine(Path.GetTempPath(), "DrataBex.ApiServer", "outbox");
 var seed = store.Seed;
+var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
 IResult Fail(int status, string message) => Results.Json(new { message }, statusCode: status);
 IResult Missing() => Fail(404, "The incident was not found.");
@@ -347,7 +348,7 @@ admin.MapPost("/incidents/{id:long}/export/receipt", (long id, long? callId, Inc
 
 admin.MapGet("/neris/incidents/{id:long}/preparation", (long id) => WithIncident(id, i =>
 {
-    var saved = i.NerisRequirement?.Deserialize<NerisRequirementDto>(new JsonSerializerOptions(JsonSerializerDefaults.Web));
+    var saved = i.NerisRequirement?.Deserialize<NerisRequirementDto>(web);
     var department = saved?.DepartmentNerisId ?? seed.DepartmentNerisId;
     var number = saved?.IncidentNumber ?? i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? "";
     var types = saved?.IncidentTypes ?? [];
@@ -362,7 +363,7 @@ admin.MapPut("/neris/incidents/{id:long}/requirements", (long id, NerisRequireme
     if (!System.Text.RegularExpressions.Regex.IsMatch(body.DepartmentNerisId ?? "", "^FD\\d{8}$")) return Fail(400, "The department NERIS ID is FD and eight digits.");
     var codes = seed.NerisLookups.GetValueOrDefault("TypeIncidentValue", []).Select(l => l.Code).ToHashSet();
     if (body.IncidentTypes is not { Length: > 0 } || body.IncidentTypes.Any(t => !codes.Contains(t))) return Fail(400, "Choose known NERIS incident types.");
-    i.NerisRequirement = JsonSerializer.SerializeToElement(body, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+    i.NerisRequirement = JsonSerializer.SerializeToElement(body, web);
     var first = i.Call(null)!;
     var report = Copy(first.Report);
     var neris = report.Neris is { ValueKind: JsonValueKind.Object } existing ? JsonNode.Parse(existing.GetRawText())!.AsObject() : [];

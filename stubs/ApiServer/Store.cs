@@ -79,7 +79,6 @@ public sealed class IncidentRecord
     /// <summary>The close-out of an incident that has no call.</summary>
     private readonly CallRecord _withoutCall = new();
 
-
     public long Id { get; set; }
     public string ExternalIncidentId { get; set; } = "";
     public string? Type { get; set; }

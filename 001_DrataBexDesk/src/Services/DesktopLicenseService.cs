@@ -12,7 +12,7 @@ namespace DrataBex.Desk.Services;
 /// </summary>
 internal sealed class DesktopLicenseService : IDisposable
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions JsonOptions = DrataBexApiClient.JsonOptions;
     private readonly HttpClient _httpClient;
     private readonly Uri _serviceUrl;
     private readonly string _activationPath;

@@ -21,7 +21,7 @@ internal sealed class DrataBexApiClient : IDisposable
     /// <summary>
     /// Shared by every call. Web defaults use camelCase names, and property matching ignores case.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true };
+    internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true };
     private readonly AppSettings _settings;
     private readonly HttpClient _httpClient;
     private readonly string _baseUrl;
