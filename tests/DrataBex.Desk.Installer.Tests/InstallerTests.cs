@@ -124,6 +124,7 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void TheMonitorListShowsEachScreenOnOneLine()
     {
+        XDisplay.Open();
         using var form = new MainForm(Path.Combine(_root, "DrataBex"));
         typeof(MainForm).GetMethod("LoadDisplays", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
         var selector = (ComboBox)typeof(MainForm).GetField("_displaySelector", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;

@@ -21,6 +21,7 @@ internal static class Ui
     {
         var thread = new Thread(() =>
         {
+            XDisplay.Open();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             foreach (var work in Work.GetConsumingEnumerable()) work();
         }) { IsBackground = true };
