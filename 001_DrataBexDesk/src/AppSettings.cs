@@ -31,7 +31,6 @@ internal sealed class AppSettings
     public string DepartmentCode { get; set; } = "";
     public int? PreferredAgencyId { get; set; }
     public string Scope { get; set; } = "";
-    public string ClientId { get; set; } = "";
 
     /// <summary>
     /// The licence service; a test machine points this at its own stand-in.

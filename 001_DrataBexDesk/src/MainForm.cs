@@ -972,7 +972,10 @@ internal sealed class ExternalWebForm : Form
             }
             finally
             {
+                // A new departure from the start URL must arm the next relogin, including the
+                // login page that this relogin itself passed through.
                 _reloginInProgress = false;
+                _sawNonInitialUrl = false;
             }
         }
     }

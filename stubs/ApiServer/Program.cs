@@ -143,13 +143,18 @@ app.MapPost("/api/incidents/{id:long}/close-email", (long id) => WithIncident(id
 }));
 
 app.MapGet("/api/me", () => Results.Json(new { id = seed.ClientId, agencyId = seed.Agency.Id }));
-app.MapGet("/api/me/global-settings", () => { lock (store.Gate) return Results.Json(new { settings = store.GlobalSettings }); });
+app.MapGet("/api/me/global-settings", () => { lock (store.Gate) return Results.Json(new { settings = store.GlobalSettings, version = store.GlobalSettingsVersion }); });
 app.MapPut("/api/clients/{clientId:int}/global-settings", (int clientId, JsonObject body) =>
 {
     if (clientId != seed.ClientId) return Fail(404, "The client was not found.");
     if (body["settings"] is not JsonObject settings) return Fail(400, "Send the whole settings object.");
-    lock (store.Gate) store.GlobalSettings = (JsonObject)settings.DeepClone();
-    return Results.Json(new { settings });
+    lock (store.Gate)
+    {
+        if (body["audit"]?["expectedVersion"]?.ToJsonString() != store.GlobalSettingsVersion.ToString())
+            return Fail(409, "The settings were changed elsewhere. Read them again and retry.");
+        store.GlobalSettings = (JsonObject)settings.DeepClone();
+        return Results.Json(new { settings, version = ++store.GlobalSettingsVersion });
+    }
 });
 
 IEnumerable<string> ReportLines(IncidentRecord i) =>

@@ -130,6 +130,7 @@ public sealed class Store
     public HashSet<string> Proofs { get; } = [];
     public Dictionary<string, long> ProofMembers { get; } = [];
     public JsonObject GlobalSettings { get; set; } = [];
+    public long GlobalSettingsVersion { get; set; }
     public Dictionary<string, DesktopCheckIn> Devices { get; } = [];
     public List<(string DeviceId, DesktopUpdateAck Ack)> UpdateResults { get; } = [];
 

@@ -16,19 +16,20 @@ public sealed class StationAndManagementTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public void TheStationDisplayReturnsToItsPageAndEscapeClosesIt() => Ui.Run(() =>
+    public void TheStationDisplayReturnsToItsPageReloginsOnceAndEscapeClosesIt() => Ui.Run(async () =>
     {
         var port = new Random().Next(20000, 40000);
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
-        var served = new List<string>();
+        var served = new List<(string Path, bool Session)>();
         _ = Task.Run(() =>
         {
             while (server.IsListening)
             {
                 var context = server.GetContext();
-                lock (served) served.Add(context.Request.Url!.AbsolutePath);
+                lock (served) served.Add((context.Request.Url!.AbsolutePath, context.Request.Cookies["session"] is not null));
+                context.Response.AppendHeader("Set-Cookie", "session=1; Path=/");
                 var page = System.Text.Encoding.UTF8.GetBytes($"<html><title>Board {context.Request.Url.AbsolutePath}</title></html>");
                 context.Response.ContentLength64 = page.Length;
                 context.Response.KeepAlive = false;
@@ -37,15 +38,29 @@ public sealed class StationAndManagementTests : IDisposable
             }
         });
         var board = $"http://127.0.0.1:{port}/board";
-        using var display = new ExternalWebForm(new AppSettings { ExternalWebPageUrl = board, KioskAllowedUrlFragment = "/board" }, Path.Combine(_folder, "web"));
+        using var display = new ExternalWebForm(new AppSettings
+        {
+            ExternalWebPageUrl = board, KioskAllowedUrlFragment = "/board", KioskLoginAgency = "ST3", KioskLoginUserName = "display", KioskLoginPassword = "pass",
+        }, Path.Combine(_folder, "web"));
         display.Show();
         var web = (Microsoft.Web.WebView2.WinForms.WebView2)typeof(ExternalWebForm).GetField("_webView", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(display)!;
         Ui.Wait(() => web.CoreWebView2?.Source == board);
 
+        // Brought back from elsewhere, the display clears its session and logs in again, once:
+        // a later reload of its page, past the relogin's cooldown, keeps the session.
         web.CoreWebView2!.Navigate($"http://127.0.0.1:{port}/elsewhere");
-        Ui.Wait(() => { lock (served) return served.Count(p => p == "/board") == 2; });
-        Ui.Wait(() => web.CoreWebView2.Source == board);
+        void Settle()
+        {
+            var until = DateTime.UtcNow.AddSeconds(1);
+            Ui.Wait(() => DateTime.UtcNow > until);
+        }
+        Ui.Wait(() => { lock (served) return served.Count(p => p.Path == "/board") == 3; });
+        Settle();
         Assert.Equal("Board /board", web.CoreWebView2.DocumentTitle);
+        typeof(ExternalWebForm).GetField("_lastReloginAttemptUtc", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(display, DateTime.MinValue);
+        await display.ReloadAsync();
+        Settle();
+        lock (served) Assert.Equal([("/board", false), ("/elsewhere", true), ("/board", true), ("/board", false), ("/board", true)], served);
 
         typeof(Form).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(display, [new KeyEventArgs(Keys.Escape)]);
         Assert.True(display.IsDisposed || !display.Visible);

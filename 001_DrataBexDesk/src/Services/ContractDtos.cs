@@ -56,6 +56,9 @@ internal sealed class DesktopGlobalSettingsDocument
     /// construction.
     /// </summary>
     public System.Text.Json.Nodes.JsonObject Settings { get; set; } = [];
+
+    /// <summary>The version read, sent back as the expected version when the settings are saved.</summary>
+    public long Version { get; set; }
 }
 internal sealed class DesktopApiClientIdentity
 {

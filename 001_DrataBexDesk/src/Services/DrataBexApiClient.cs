@@ -427,7 +427,7 @@ internal sealed class DrataBexApiClient : IDisposable
             settings,
             audit = new
             {
-                expectedVersion = _settings.ClientId,
+                expectedVersion = document?.Version,
                 changeReason = "DrataBex.Desk close email settings save",
                 changedBy = "elvaria-desktop"
             }
