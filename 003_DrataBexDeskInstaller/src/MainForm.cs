@@ -299,9 +299,11 @@ internal sealed class MainForm : Form
             SizeMode = PictureBoxSizeMode.Zoom
         };
 
-        // The file stream is released as soon as this method returns.
+        // The file stream is released as soon as this method returns, so the picture box gets a
+        // copy that does not need it.
         using var stream = File.OpenRead(bannerPath);
-        pictureBox.Image = Image.FromStream(stream);
+        using var image = Image.FromStream(stream);
+        pictureBox.Image = new Bitmap(image);
         panel.Controls.Add(pictureBox);
         return panel;
     }
