@@ -257,15 +257,14 @@ internal sealed class DrataBexApiClient : IDisposable
         var bytes = await response.Content.ReadAsByteArrayAsync(ct);
         if (!response.IsSuccessStatusCode)
         {
-            throw new HttpRequestException($"Close Report could not be printed ({(int)response.StatusCode}): {System.Text.Encoding.UTF8.GetString(bytes)}");
+            throw new HttpRequestException($"Close Report could not be printed ({(int)response.StatusCode}): {Encoding.UTF8.GetString(bytes)}");
         }
         // Unlike the incident report download, a missing content type becomes "", and this path
         // never reports a cache hit.
         return new ApiFileDownload(bytes, ResolveDownloadFileName(response.Content.Headers.ContentDisposition, incidentId), response.Content.Headers.ContentType?.MediaType ?? "", false);
     }
 
-    internal
-    bool IsReadOnly => _license is not null && (!_license.CanWrite || (_boundLicenseId.HasValue && _boundLicenseId != _license.Status?.LicenseId));
+    internal bool IsReadOnly => _license is not null && (!_license.CanWrite || (_boundLicenseId.HasValue && _boundLicenseId != _license.Status?.LicenseId));
     /// <summary>
     /// With no licence service, every feature counts as available.
     /// </summary>
@@ -290,7 +289,7 @@ internal sealed class DrataBexApiClient : IDisposable
     /// </summary>
     internal void CancelPendingRequests() => _httpClient.CancelPendingRequests();
 
-    public async Task<System.Collections.Generic.List<ApiIncidentListItem>> GetAllIncidentsAsync(CancellationToken cancellationToken = default)
+    public async Task<List<ApiIncidentListItem>> GetAllIncidentsAsync(CancellationToken cancellationToken = default)
     {
         var openTask = GetIncidentsAsync(false, cancellationToken);
         var closedTask = GetIncidentsAsync(true, cancellationToken);
@@ -311,7 +310,7 @@ internal sealed class DrataBexApiClient : IDisposable
     /// This builds its own query instead of using AgencyQueryPrefix because the path already has
     /// "?".
     /// </summary>
-    private async Task<System.Collections.Generic.List<ApiIncidentListItem>> GetIncidentsAsync(bool closed, CancellationToken cancellationToken)
+    private async Task<List<ApiIncidentListItem>> GetIncidentsAsync(bool closed, CancellationToken cancellationToken)
     {
         var path = $"/api/incidents?take=1000&closed={closed.ToString().ToLowerInvariant()}";
         if (_settings.PreferredAgencyId.HasValue)
@@ -320,7 +319,7 @@ internal sealed class DrataBexApiClient : IDisposable
         {
             path += "&departmentCode=" + Uri.EscapeDataString(_settings.DepartmentCode.Trim());
         }
-        var rows = new System.Collections.Generic.List<ApiIncidentListItem>();
+        var rows = new List<ApiIncidentListItem>();
         var skip = 0;
         while (true)
         {
@@ -342,17 +341,17 @@ internal sealed class DrataBexApiClient : IDisposable
     public Task<ApiIncidentDetail?> GetIncidentAsync(long incidentId, CancellationToken cancellationToken = default) =>
         SendAsync<ApiIncidentDetail>(HttpMethod.Get, $"/api/incidents/{incidentId}{AgencyQueryPrefix()}", cancellationToken);
 
-    public async Task<System.Collections.Generic.List<ApiIncidentComment>> GetIncidentCommentsAsync(long incidentId, CancellationToken cancellationToken = default) =>
-        await SendAsync<System.Collections.Generic.List<ApiIncidentComment>>(HttpMethod.Get, $"/api/incidents/{incidentId}/comments{AgencyQueryPrefix()}", cancellationToken) ?? new();
+    public async Task<List<ApiIncidentComment>> GetIncidentCommentsAsync(long incidentId, CancellationToken cancellationToken = default) =>
+        await SendAsync<List<ApiIncidentComment>>(HttpMethod.Get, $"/api/incidents/{incidentId}/comments{AgencyQueryPrefix()}", cancellationToken) ?? new();
 
-    public async Task<System.Collections.Generic.List<ApiIncidentUnit>> GetIncidentUnitsAsync(long incidentId, CancellationToken cancellationToken = default) =>
-        await SendAsync<System.Collections.Generic.List<ApiIncidentUnit>>(HttpMethod.Get, $"/api/incidents/{incidentId}/units{AgencyQueryPrefix()}", cancellationToken) ?? new();
+    public async Task<List<ApiIncidentUnit>> GetIncidentUnitsAsync(long incidentId, CancellationToken cancellationToken = default) =>
+        await SendAsync<List<ApiIncidentUnit>>(HttpMethod.Get, $"/api/incidents/{incidentId}/units{AgencyQueryPrefix()}", cancellationToken) ?? new();
 
-    public async Task<System.Collections.Generic.List<ApiIncidentTimelineFact>> GetIncidentTimelineAsync(long incidentId, CancellationToken cancellationToken = default) =>
-        await SendAsync<System.Collections.Generic.List<ApiIncidentTimelineFact>>(HttpMethod.Get, $"/api/incidents/{incidentId}/timeline{AgencyQueryPrefix()}", cancellationToken) ?? new();
+    public async Task<List<ApiIncidentTimelineFact>> GetIncidentTimelineAsync(long incidentId, CancellationToken cancellationToken = default) =>
+        await SendAsync<List<ApiIncidentTimelineFact>>(HttpMethod.Get, $"/api/incidents/{incidentId}/timeline{AgencyQueryPrefix()}", cancellationToken) ?? new();
 
-    public async Task<System.Collections.Generic.List<ApiIncidentNote>> GetIncidentNotesAsync(long incidentId, CancellationToken cancellationToken = default) =>
-        await SendAsync<System.Collections.Generic.List<ApiIncidentNote>>(HttpMethod.Get, $"/api/incidents/{incidentId}/notes{AgencyQueryPrefix()}", cancellationToken) ?? new();
+    public async Task<List<ApiIncidentNote>> GetIncidentNotesAsync(long incidentId, CancellationToken cancellationToken = default) =>
+        await SendAsync<List<ApiIncidentNote>>(HttpMethod.Get, $"/api/incidents/{incidentId}/notes{AgencyQueryPrefix()}", cancellationToken) ?? new();
 
     /// <summary>
     /// This does not go through CreateRequestAsync, so it gets no origin check or verb check. The
@@ -813,9 +812,9 @@ internal sealed class DrataBexApiClient : IDisposable
     public Task RecordIncidentExportAsync(long incidentId, IncidentExportReceipt receipt, long? callId = null) =>
         SendAdministrationAsync<object>(HttpMethod.Post, WithCallId($"/api/desktop-admin/incidents/{incidentId}/export/receipt{AgencyQueryPrefix()}", callId), receipt);
 
-    public async Task<DrataBex.Contracts.Incidents.StationDisplayMessages> GetStationDisplayMessagesAsync(string stationCode) =>
-        await SendAsync<DrataBex.Contracts.Incidents.StationDisplayMessages>(HttpMethod.Get, "/api/desktop-admin/station-messages" + AgencyQueryPrefix() + "&stationCode=" + Uri.EscapeDataString(stationCode), CancellationToken.None)
-        ?? new DrataBex.Contracts.Incidents.StationDisplayMessages(true, Array.Empty<DrataBex.Contracts.Incidents.StationMessageDto>());
+    public async Task<StationDisplayMessages> GetStationDisplayMessagesAsync(string stationCode) =>
+        await SendAsync<StationDisplayMessages>(HttpMethod.Get, "/api/desktop-admin/station-messages" + AgencyQueryPrefix() + "&stationCode=" + Uri.EscapeDataString(stationCode), CancellationToken.None)
+        ?? new StationDisplayMessages(true, Array.Empty<StationMessageDto>());
 
     public async Task<int> GetWorkspaceAgencyAsync()
     {
@@ -831,7 +830,7 @@ internal sealed class DrataBexApiClient : IDisposable
     {
         var route = path.Split('?')[0];
         var root = $"/workspace/incidents/{incidentId}";
-        var query = System.Linq.Enumerable.ElementAtOrDefault(path.Split('?', 2), 1);
+        var query = path.Split('?', 2).ElementAtOrDefault(1);
         // Only callId is read from the query; any other parameters are dropped. "?callId=42"
         // yields 42. A repeated callId, a value that is missing, not a number, or zero or less is
         // rejected before any request is made.
