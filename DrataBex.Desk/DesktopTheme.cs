@@ -12,7 +12,7 @@ internal static class DesktopTheme
     public static readonly Color Navy = Color.FromArgb(16, 35, 63);
     public static readonly Color Muted = Color.FromArgb(94, 113, 136);
     public static readonly Color Red = Color.FromArgb(178, 34, 34);
-    private static readonly Color Blue = Color.FromArgb(30, 95, 168);
+    public static readonly Color Blue = Color.FromArgb(30, 95, 168);
 
     /// <summary>
     /// A rectangle with corners of the given radius; a radius of 0 gives square corners.

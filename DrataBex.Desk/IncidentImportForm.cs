@@ -53,7 +53,7 @@ internal sealed class IncidentImportForm : Form
         {
             AutoSize = true,
             Text = "Paste a complete incident JSON object. The incident will be processed immediately.",
-            ForeColor = Color.FromArgb(16, 35, 63),
+            ForeColor = DesktopTheme.Navy,
             Margin = new Padding(0, 0, 0, 10)
         }, 0, 0);
 
@@ -82,12 +82,12 @@ internal sealed class IncidentImportForm : Form
         };
         layout.Controls.Add(buttons, 0, 3);
 
-        ConfigureButton(_processButton, "Process", Color.FromArgb(30, 95, 168));
+        ConfigureButton(_processButton, "Process", DesktopTheme.Blue);
         // The handler awaits here, so the UI stays responsive while the import runs.
         _processButton.Click += async (_, _) => await ProcessAsync();
         buttons.Controls.Add(_processButton);
 
-        ConfigureButton(_cancelButton, "Cancel", Color.FromArgb(94, 113, 136));
+        ConfigureButton(_cancelButton, "Cancel", DesktopTheme.Muted);
         _cancelButton.DialogResult = DialogResult.Cancel;
         buttons.Controls.Add(_cancelButton);
     }

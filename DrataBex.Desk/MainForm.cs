@@ -747,7 +747,7 @@ internal sealed class ExternalWebForm : Form
 
         _status.Dock = DockStyle.Top;
         _status.Height = 42;
-        _status.BackColor = Color.FromArgb(16, 35, 63);
+        _status.BackColor = DesktopTheme.Navy;
         _status.ForeColor = Color.White;
         _status.TextAlign = ContentAlignment.MiddleLeft;
         _status.Padding = new Padding(16, 0, 16, 0);
