@@ -1,11 +1,7 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Printing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Media;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using Microsoft.Web.WebView2.WinForms;
@@ -13,9 +9,7 @@ using Microsoft.Web.WebView2.Core;
 using DrataBex.Contracts.Incidents;
 using DrataBex.Desk.Services;
 using Timer = System.Windows.Forms.Timer;
-using FormOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using FormSaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using FormFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace DrataBex.Desk;
 

@@ -1,10 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using DrataBex.Contracts;
-using DrataBex.Desk.Services;
-
 namespace DrataBex.Desk;
 
 /// <summary>
