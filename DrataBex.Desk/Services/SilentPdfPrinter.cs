@@ -24,9 +24,9 @@ internal static class SilentPdfPrinter
             {
                 ShowInTaskbar = false,
                 Opacity = 0,
-                Size = new System.Drawing.Size(800, 1000),
+                Size = new Size(800, 1000),
                 StartPosition = FormStartPosition.Manual,
-                Location = new System.Drawing.Point(-32000, -32000),
+                Location = new Point(-32000, -32000),
             };
             using var web = new WebView2 { Dock = DockStyle.Fill };
             host.Controls.Add(web);
