@@ -14,7 +14,7 @@ internal sealed class WindowsAutoStartService
     {
         using var runKey = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
         // Either value name counts as enabled; a missing key or a blank value counts as disabled.
-        return runKey?.GetValue(ValueName) is string validValue && !string.IsNullOrWhiteSpace(validValue)
+        return runKey?.GetValue(ValueName) is string currentValue && !string.IsNullOrWhiteSpace(currentValue)
             || runKey?.GetValue("ELVARIA.IAR.Desktop") is string legacyValue && !string.IsNullOrWhiteSpace(legacyValue);
     }
 
