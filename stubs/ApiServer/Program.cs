@@ -96,7 +96,7 @@ app.MapGet("/api/incidents/{id:long}", (long id) => WithIncident(id, i => Result
     Coordinates = i.Latitude is null ? null : $"{i.Latitude},{i.Longitude}", Status = i.Status, DispatchedAtUtc = i.DispatchedAtUtc, ClosedAtUtc = i.ClosedAtUtc,
     CreatedAtUtc = i.CreatedAtUtc, UpdatedAtUtc = i.UpdatedAtUtc, Callers = [.. i.Callers],
     Agencies = [new ApiIncidentAgencySummary { AgencyId = seed.Agency.Id, AgencyCode = seed.Agency.Prefix, AgencyName = seed.Agency.Name, IsPrimary = true,
-        CaseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), IncidentCaseNumbers = [.. i.Calls.Select(c => c.CaseNumber)], DispatchedAtUtc = i.DispatchedAtUtc, ClosedAtUtc = i.ClosedAtUtc }]
+        CaseNumber = i.Call(null)!.CaseNumber, IncidentCaseNumbers = [.. i.Calls.Select(c => c.CaseNumber)], DispatchedAtUtc = i.DispatchedAtUtc, ClosedAtUtc = i.ClosedAtUtc }]
 })));
 app.MapGet("/api/incidents/{id:long}/comments", (long id) => WithIncident(id, i => Results.Json(i.Comments)));
 app.MapGet("/api/incidents/{id:long}/units", (long id) => WithIncident(id, i => Results.Json(i.Units.Select(u => new ApiIncidentUnit
@@ -138,7 +138,7 @@ app.MapPost("/api/incidents/{id:long}/close-email", (long id) => WithIncident(id
     Directory.CreateDirectory(outbox);
     var sentAt = DateTime.UtcNow;
     File.WriteAllLines(Path.Combine(outbox, $"{sentAt:yyyyMMdd-HHmmss}-incident-{i.Id}.eml"),
-        [$"To: {recipient}", $"Subject: Incident {i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? i.ExternalIncidentId} closed", "", .. ReportLines(i)]);
+        [$"To: {recipient}", $"Subject: Incident {i.Call(null)!.CaseNumber ?? i.ExternalIncidentId} closed", "", .. ReportLines(i)]);
     return Results.Json(new CloseEmailSendResult { Sent = true, Message = $"Close email sent to {recipient}.", Recipient = recipient, SentAtUtc = sentAt });
 }));
 
@@ -317,7 +317,7 @@ foreach (var route in new[] { "property", "property-report" })
 {
     admin.MapGet($"/incidents/{{id:long}}/{route}", (long id) => WithIncident(id, i => Results.Json(new
     {
-        incidentId = i.Id, caseNumber = i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), address = i.Address, locationName = i.LocationName,
+        incidentId = i.Id, caseNumber = i.Call(null)!.CaseNumber, address = i.Address, locationName = i.LocationName,
         municipality = i.Municipality, crossStreet = i.CrossStreet, latitude = i.Latitude, longitude = i.Longitude, hasPropertyReport = false
     })));
 }
@@ -328,7 +328,7 @@ admin.MapGet("/incidents/{id:long}/export", (long id, long? callId) => WithCall(
     var export = new IncidentExportData("1.0", DateTime.UtcNow, seed.Agency.Id,
         new IncidentExportIncident(i.Id, i.ExternalIncidentId, null, seed.Agency.Id, i.Type, i.Priority, i.Address, i.LocationName, i.Latitude, i.Longitude, null,
             i.Latitude is null ? null : $"{i.Latitude},{i.Longitude}", i.Status, i.Municipality, null, null, null, i.DispatchedAtUtc, i.ClosedAtUtc, null, null, i.CreatedAtUtc, i.UpdatedAtUtc),
-        [new IncidentExportAgency(1, i.Id, seed.Agency.Id, i.ExternalIncidentId, null, i.Calls.Select(c => c.CaseNumber).FirstOrDefault(), true, i.DispatchedAtUtc, i.ClosedAtUtc, i.CreatedAtUtc, i.UpdatedAtUtc)],
+        [new IncidentExportAgency(1, i.Id, seed.Agency.Id, i.ExternalIncidentId, null, i.Call(null)!.CaseNumber, true, i.DispatchedAtUtc, i.ClosedAtUtc, i.CreatedAtUtc, i.UpdatedAtUtc)],
         [.. i.Calls.Select((c, index) => new IncidentExportCaseNumber(c.CallId!.Value, i.Id, c.CaseNumber, seed.Agency.Prefix, "ingest", index == 0, i.CreatedAtUtc))],
         [.. i.Callers.Select((c, index) => new IncidentExportCaller(index + 1, i.Id, c.Name, c.PhoneNumber, c.Address, c.City, c.FirstCall, c.CreatedAtUtc, c.CreatedAtUtc))],
         [.. i.Comments.Select(c => new IncidentExportComment(c.Id, i.Id, c.Message, c.OccurredAtUtc, c.CreatedBy, c.CreatedAgency))],
@@ -355,7 +355,7 @@ admin.MapGet("/neris/incidents/{id:long}/preparation", (long id) => WithIncident
 {
     var saved = i.NerisRequirement?.Deserialize<NerisRequirementDto>(web);
     var department = saved?.DepartmentNerisId ?? seed.DepartmentNerisId;
-    var number = saved?.IncidentNumber ?? i.Calls.Select(c => c.CaseNumber).FirstOrDefault() ?? "";
+    var number = saved?.IncidentNumber ?? i.Call(null)!.CaseNumber ?? "";
     var types = saved?.IncidentTypes ?? [];
     var missing = new[] { ("Department NERIS ID", department.Length == 0), ("Incident number", number.Length == 0), ("Incident types", types.Length == 0),
         ("Call arrival", saved?.CallArrivalUtc is null), ("Call answered", saved?.CallAnsweredUtc is null), ("Call created", saved?.CallCreateUtc is null),
