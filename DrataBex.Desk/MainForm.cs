@@ -475,7 +475,7 @@ internal sealed class MainForm : Form
     internal Task RunReportAsync(IncidentGridRow row, bool closeReport, ReportPrintAction action) => Guard("Report unavailable", async () =>
     {
         var report = closeReport
-            ? await _api.DownloadCloseReportPdfAsync(row.Id, _settings.ReportTimeZoneId)
+            ? await _api.DownloadCloseReportPdfAsync(row.Id, _settings.ReportTimeZoneId, callId: row.CallId)
             : await _api.DownloadIncidentReportPdfAsync(row.Id, _settings.DepartmentCode, _settings.ReportTimeZoneId, callId: row.CallId);
         switch (action)
         {

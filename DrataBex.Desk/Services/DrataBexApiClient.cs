@@ -248,9 +248,9 @@ internal sealed class DrataBexApiClient : IDisposable
             ?? throw new InvalidOperationException("No member returned by the API.");
     }
 
-    public async Task<ApiFileDownload> DownloadCloseReportPdfAsync(long incidentId, string timeZoneId, CancellationToken ct = default, bool includeComments = false)
+    public async Task<ApiFileDownload> DownloadCloseReportPdfAsync(long incidentId, string timeZoneId, CancellationToken ct = default, bool includeComments = false, long? callId = null)
     {
-        var path = $"/api/desktop-admin/incidents/{incidentId}/close-report.pdf" + AgencyQueryPrefix();
+        var path = WithCallId($"/api/desktop-admin/incidents/{incidentId}/close-report.pdf" + AgencyQueryPrefix(), callId);
         path += (path.Contains('?') ? '&' : '?') + "timeZoneId=" + Uri.EscapeDataString(timeZoneId) + "&includeComments=" + includeComments.ToString().ToLowerInvariant();
         using var request = await CreateRequestAsync(HttpMethod.Get, path, ct);
         using var response = await _httpClient.SendAsync(request, ct);

@@ -212,6 +212,10 @@ public sealed class IncidentActionTests
         Assert.Equal("%PDF-1.4 report", File.ReadAllText(Assert.Single(Directory.GetFiles(printed))));
         Assert.Equal("/api/desktop/incidents/7/report.pdf?departmentCode=ST3&timeZoneId=UTC&callId=70&includeComments=false",
             Assert.Single(transport.Requests, r => r.Uri.Contains("report.pdf")).Uri);
+
+        await form.RunReportAsync(Row, closeReport: true, ReportPrintAction.Print);
+        Assert.Equal("/api/desktop-admin/incidents/7/close-report.pdf?departmentCode=ST3&callId=70&timeZoneId=UTC&includeComments=false",
+            Assert.Single(transport.Requests, r => r.Uri.Contains("close-report.pdf")).Uri);
         form.Close();
         Directory.Delete(printed, recursive: true);
     });
